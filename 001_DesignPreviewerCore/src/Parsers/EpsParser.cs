@@ -10,6 +10,16 @@ using System.IO;
 
 namespace DesignPreviewer.Core.Parsers;
 
+/// <summary>The format of an EPS file's embedded preview section.</summary>
+public enum EpsPreviewFormat
+{
+    /// <summary>TIFF preview section.</summary>
+    Tiff,
+
+    /// <summary>WMF preview section.</summary>
+    Wmf,
+}
+
 public sealed class EpsPreview
 {
     public required byte[] ImageData { get; init; }

@@ -9,7 +9,7 @@ public static class PdfParser
     {
         var data = ReadAll(stream);
 
-        var anchor = PdfPrimitives.Find(data, "/Thumb"u8.ToArray(), 0);
+        var anchor = PdfTokenHelper.IndexOf(data, "/Thumb"u8.ToArray(), 0);
         if (anchor < 0)
         {
             return null;
@@ -32,37 +32,37 @@ public static class PdfParser
             return null;
         }
 
-        var offset = PdfPrimitives.FindObjectOffset(data, objectNumber);
+        var offset = PdfTokenHelper.FindObjectBody(data, objectNumber);
         if (offset is null)
         {
             return null;
         }
 
         var (dictStart, dictEnd) = offset.Value;
-        var width = PdfPrimitives.GetDictionaryValue(data, dictStart, dictEnd, "/Width");
-        var height = PdfPrimitives.GetDictionaryValue(data, dictStart, dictEnd, "/Height");
+        var width = PdfTokenHelper.ReadInt(data, dictStart, dictEnd, "Width");
+        var height = PdfTokenHelper.ReadInt(data, dictStart, dictEnd, "Height");
         if (width is null or <= 0 || height is null or <= 0)
         {
             return null;
         }
 
-        var filters = PdfPrimitives.GetFilters(data, dictStart, dictEnd);
-        var streamData = PdfPrimitives.StreamData(data, dictStart, dictEnd);
+        var filters = PdfTokenHelper.ReadFilters(data, dictStart, dictEnd);
+        var streamData = PdfTokenHelper.ReadStreamData(data, dictStart, dictEnd);
         if (streamData is null)
         {
             return null;
         }
 
         // JPEG stream - serve the stream data as-is.
-        if (filters.Count > 0 && filters[^1] == "/DCTDecode")
+        if (filters.Count > 0 && filters[^1] == "DCTDecode")
         {
-            var hasPredecodeFilter = filters.Take(filters.Count - 1).Any(f => f != "/FlateDecode");
+            var hasPredecodeFilter = filters.Take(filters.Count - 1).Any(f => f != "FlateDecode");
             if (hasPredecodeFilter)
             {
                 return null;
             }
 
-            var jpegData = PdfPrimitives.ApplyFilters(streamData, [.. filters.Take(filters.Count - 1)]);
+            var jpegData = PdfTokenHelper.ApplyFilters(streamData, [.. filters.Take(filters.Count - 1)]);
             return new PdfThumbnail
             {
                 ImageData = jpegData,
@@ -72,13 +72,13 @@ public static class PdfParser
         }
 
         // Raw pixel data. Bail on anything but plain 8-bit.
-        var bitsPerComponent = PdfPrimitives.GetDictionaryValue(data, dictStart, dictEnd, "/BitsPerComponent");
-        if (bitsPerComponent != 8 || filters.Any(f => f is not ("/FlateDecode" or "/HexDecode")))
+        var bitsPerComponent = PdfTokenHelper.ReadInt(data, dictStart, dictEnd, "BitsPerComponent");
+        if (bitsPerComponent != 8 || filters.Any(f => f is not ("FlateDecode" or "ASCII85Decode")))
         {
             return null;
         }
 
-        var raw = PdfPrimitives.ApplyFilters(streamData, filters);
+        var raw = PdfTokenHelper.ApplyFilters(streamData, filters);
         var colorSpace = GetColorSpace(data, dictStart, dictEnd);
         if (colorSpace is null)
         {
@@ -104,7 +104,7 @@ public static class PdfParser
 
     private static ColorSpace? GetColorSpace(byte[] data, int dictStart, int dictEnd)
     {
-        var name = PdfPrimitives.GetName(data, dictStart, dictEnd, "/ColorSpace");
+        var name = PdfTokenHelper.ReadName(data, dictStart, dictEnd, "ColorSpace");
         if (name is not null)
         {
             var components = ColorSpaceComponentCount(name);
@@ -112,13 +112,13 @@ public static class PdfParser
         }
 
         // /ColorSpace n 0 R, pointing at [ /Indexed /Base hival lookup ]
-        var colorSpaceObject = PdfPrimitives.GetReference(data, dictStart, dictEnd, "/ColorSpace");
+        var colorSpaceObject = PdfTokenHelper.ReadReference(data, dictStart, dictEnd, "ColorSpace");
         if (colorSpaceObject is null)
         {
             return null;
         }
 
-        var offset = PdfPrimitives.FindObjectOffset(data, colorSpaceObject.Value);
+        var offset = PdfTokenHelper.FindObjectBody(data, colorSpaceObject.Value);
         if (offset is null)
         {
             return null;
@@ -137,21 +137,21 @@ public static class PdfParser
             return null;
         }
 
-        var lookupOffset = PdfPrimitives.FindObjectOffset(data, lookupObject.Value);
+        var lookupOffset = PdfTokenHelper.FindObjectBody(data, lookupObject.Value);
         if (lookupOffset is null)
         {
             return null;
         }
 
         var (lookupStart, lookupEnd) = lookupOffset.Value;
-        var lookupFilters = PdfPrimitives.GetFilters(data, lookupStart, lookupEnd);
-        var lookupData = PdfPrimitives.StreamData(data, lookupStart, lookupEnd);
+        var lookupFilters = PdfTokenHelper.ReadFilters(data, lookupStart, lookupEnd);
+        var lookupData = PdfTokenHelper.ReadStreamData(data, lookupStart, lookupEnd);
         if (lookupData is null)
         {
             return null;
         }
 
-        var palette = PdfPrimitives.ApplyFilters(lookupData, lookupFilters);
+        var palette = PdfTokenHelper.ApplyFilters(lookupData, lookupFilters);
         return new ColorSpace(1, palette);
     }
 
@@ -181,7 +181,7 @@ public static class PdfParser
         }
         cursor++;
         var nameStart = cursor;
-        while (cursor < end && PdfPrimitives.IsRegularChar(data[cursor]))
+        while (cursor < end && PdfTokenHelper.IsNameChar(data[cursor]))
         {
             cursor++;
         }
@@ -197,7 +197,7 @@ public static class PdfParser
         }
         cursor++;
         nameStart = cursor;
-        while (cursor < end && PdfPrimitives.IsRegularChar(data[cursor]))
+        while (cursor < end && PdfTokenHelper.IsNameChar(data[cursor]))
         {
             cursor++;
         }
@@ -205,7 +205,7 @@ public static class PdfParser
 
         SkipWhitespace(data, ref cursor, end);
         var numberStart = cursor;
-        while (cursor < end && PdfPrimitives.IsDigit(data[cursor]))
+        while (cursor < end && PdfTokenHelper.IsDigit(data[cursor]))
         {
             cursor++;
         }
@@ -220,7 +220,7 @@ public static class PdfParser
 
         SkipWhitespace(data, ref cursor, end);
         numberStart = cursor;
-        while (cursor < end && PdfPrimitives.IsDigit(data[cursor]))
+        while (cursor < end && PdfTokenHelper.IsDigit(data[cursor]))
         {
             cursor++;
         }

@@ -284,8 +284,8 @@ internal static class PdfTokenHelper
         {
             output = filter switch
             {
-                CoreLocalization.PdfAsciiHexFilter => DecodeAscii85(output),
-                CoreLocalization.PdfAsciiBase85Filter => DecodeFlate(output),
+                CoreLocalization.PdfAsciiBase85Filter => DecodeAscii85(output),
+                CoreLocalization.PdfFlateFilter => DecodeFlate(output),
                 _ => output
             };
         }
