@@ -193,13 +193,13 @@ public sealed record FormatBadge(string ResourceName, string PrimaryExtension)
 
     /// <summary>
     /// Despite its name, this does not check a fixed offset. It encodes the needle as ASCII and
-    /// counts any non-negative result of BinaryHelpers.IndexOf, searching from offset 0, as a
+    /// counts any non-negative result of PdfTokenHelper.IndexOf, searching from offset 0, as a
     /// match. The needle is encoded again on each call.
     /// </summary>
     private static bool ContainsAt(byte[] h, string needle)
     {
         var needleBytes = System.Text.Encoding.ASCII.GetBytes(needle);
-        return BinaryHelpers.IndexOf(h, needleBytes, 0) >= 0;
+        return PdfTokenHelper.IndexOf(h, needleBytes, 0) >= 0;
     }
 
     /// <summary>

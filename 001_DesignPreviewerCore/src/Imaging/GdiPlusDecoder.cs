@@ -8,19 +8,6 @@ using DesignPreviewer.Core.Interop;
 
 namespace DesignPreviewer.Core.Imaging;
 
-/// <summary>
-/// Owns the HBITMAP; Dispose deletes it, so callers must not delete the handle themselves or use it
-/// afterwards.
-/// </summary>
-public sealed class DecodedBitmap : IDisposable
-{
-    public required nint Hbitmap { get; init; }
-    public required int Width { get; init; }
-    public required int Height { get; init; }
-
-    public void Dispose() => NativeMethods.DeleteObject(Hbitmap);
-}
-
 public static class GdiPlusDecoder
 {
     private const uint LockModeRead = 1u;
