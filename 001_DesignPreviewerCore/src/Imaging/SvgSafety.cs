@@ -316,6 +316,6 @@ public static class SvgSafety
 
     private static string EncodeUtf8(string value)
     {
-        return Regex.Replace(value, @"\\*(?:""|')", @"\""", RegexOptions.CultureInvariant);
+        return Regex.Replace(value, @"\\*(?:""|')", "\"", RegexOptions.CultureInvariant);
     }
 }
