@@ -1,20 +1,11 @@
 /*
- * Declares four independent enums for licence check verdicts, licence kinds, notices and overall
- * states; none refers to another.
+ * Declares three independent enums for licence kinds, notices and overall states; none refers to
+ * another.
  */
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 
 namespace DesignPreviewer.Licensing;
-
-public enum LicenseVerdict
-{
-    Valid,
-    Malformed,
-    SignatureInvalid,
-    WrongMachine,
-    Expired
-}
 
 public enum LicenseType
 {
@@ -28,16 +19,17 @@ public enum LicenseNotice
     /// None is the zero value, so default(LicenseNotice) is None.
     /// </summary>
     None,
-    TrialEndingSoon,
+    TrialEnding,
     TrialLastDay,
-    TrialEnded,
-    YearlyEnded
+    TrialExpired,
+    LicenseEnded
 }
 
 public enum LicenseState
 {
-    Licensed,
-    Trial,
-    Expired,
-    SubscriptionEnded
+    Activated,
+    TrialActive,
+    TrialExpired,
+    SubscriptionEnded,
+    NotStarted
 }

@@ -60,7 +60,7 @@ public static class LicenseValidator
     /// </summary>
     public const int RequiredComponentMatches = 3;
 
-    private const string EmbeddedPublicKey = "MIIBIjANBgkqhkiG9w0BAQEFAAOCAQ8AMIIBCgKCAQEAq5mgTtM8lXBMV8Mo4AbeIonSxgrTJjFXIZL8tX7GtVv8cDHlmYaPV1JD5rLPJSpUZYaGkAoceRfyFSZPHBq2sRZYNvxV2G7rWcpbDrCOLLT/NLQ+lfAFH99Y9py5wXHveJl35CqOMA+MZM3WyhxCtoJ8Kp0tvUnW236Xh/VDbVnsvsaiUtzadwlYq9DZj1AJqiECXWS784ZBvpsX4pcEzKRTjjwNUuRNt+U0kGOx2T7B5LB14bvp0pOeV5/TMMXX04Wx7HViubejR7huQ9Or0prstZowwiz8r9baBYjqrjl7pfuQW07ZAcL1Kg6GU5PIkxvZBd1fi3v4dBSrD7H7WQIDAQAB";
+    internal const string EmbeddedPublicKey = "MIIBIjANBgkqhkiG9w0BAQEFAAOCAQ8AMIIBCgKCAQEAq5mgTtM8lXBMV8Mo4AbeIonSxgrTJjFXIZL8tX7GtVv8cDHlmYaPV1JD5rLPJSpUZYaGkAoceRfyFSZPHBq2sRZYNvxV2G7rWcpbDrCOLLT/NLQ+lfAFH99Y9py5wXHveJl35CqOMA+MZM3WyhxCtoJ8Kp0tvUnW236Xh/VDbVnsvsaiUtzadwlYq9DZj1AJqiECXWS784ZBvpsX4pcEzKRTjjwNUuRNt+U0kGOx2T7B5LB14bvp0pOeV5/TMMXX04Wx7HViubejR7huQ9Or0prstZowwiz8r9baBYjqrjl7pfuQW07ZAcL1Kg6GU5PIkxvZBd1fi3v4dBSrD7H7WQIDAQAB";
 
     /// <summary>
     /// Verifies the payload signature against the embedded public key — the matching

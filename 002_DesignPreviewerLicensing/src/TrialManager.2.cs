@@ -8,11 +8,8 @@ namespace DesignPreviewer.Licensing;
 /// tamper marker. The mirror copy allows recovery when the primary copy is
 /// missing or unreadable.
 /// </summary>
-public sealed class TrialManager
+public sealed partial class TrialManager
 {
-    /// <summary>Length of the trial window in calendar days.</summary>
-    public const int TrialDays = 15;
-
     /// <summary>
     /// Grace window for a backward clock step. A clock set more than 6 hours
     /// behind the highest observed time (or the trial start) triggers tamper
@@ -23,12 +20,6 @@ public sealed class TrialManager
     private const string ShellAnchorA = "ShellStateA";
     private const string ShellAnchorB = "ShellStateB";
     private const string ShellTamperOverlay = "ShellStateC";
-
-    /// <summary>
-    /// Optional diagnostic hook for tracing trial-state mutations. Stays null
-    /// unless the host sets it.
-    /// </summary>
-    public static Action<string>? DiagnosticLog;
 
     /// <summary>
     /// Persists the trial state, reading it back as a full <see cref="TrialState"/>.
@@ -124,23 +115,8 @@ public sealed class TrialManager
             StartedUtc = effectiveStart!.Value,
             LastSeenUtc = effectiveLastSeen ?? nowUtc,
             ClockTampered = anchorClockTampered,
+            MeasuredToUtc = effectiveLastSeen,
         };
-    }
-
-    /// <summary>
-    /// Discards trial state so a brand-new 15-day window starts on the next
-    /// <see cref="Touch"/>. Clears the primary and mirror copies of the trial
-    /// start, the highest observed time, and the tamper marker.
-    /// </summary>
-    public static void Reset()
-    {
-        // Both copies of every key are removed. Leaving either copy would bring the old start,
-        // high-water mark or marker back on the next Touch.
-        foreach (var name in new[] { ShellAnchorA, ShellAnchorB, ShellTamperOverlay })
-        {
-            ProtectedStorage.Delete(name);
-            ProtectedStorage.DeleteMirror(name);
-        }
     }
 
     /// <summary>

@@ -15,7 +15,7 @@ namespace DesignPreviewer.Licensing;
 /// is used on a machine. The start is recorded in the protected storage of
 /// <see cref="ProtectedStorage"/>: in the person's own store, in its mirror and machine-wide.
 /// </summary>
-public sealed class TrialManager
+public sealed partial class TrialManager
 {
     /// <summary>How long the trial lasts: fifteen days from the first use.</summary>
     public const int TrialDays = 15;

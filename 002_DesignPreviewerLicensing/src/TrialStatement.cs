@@ -76,7 +76,7 @@ public static class TrialStatements
 
             // The signature is checked before the JSON is parsed, so only signed payloads are ever
             // parsed.
-            if (!LicenseValidator.Verify(SigningBytes(payload), signature))
+            if (!LicenseValidator.VerifySignature(SigningBytes(payload), signature))
             {
                 return null;
             }

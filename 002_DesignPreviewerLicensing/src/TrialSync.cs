@@ -37,7 +37,7 @@ public static class TrialSync
 
             // Null and empty entries are not counted, so four entries with two of them blank give
             // 2, and no request is made.
-            return TrialStatements.A().AsArray().Count(static part => !string.IsNullOrEmpty(part)) >= 3;
+            return TrialStatements.Machine().AsArray().Count(static part => !string.IsNullOrEmpty(part)) >= 3;
         }
         catch
         {
@@ -68,7 +68,7 @@ public static class TrialSync
             }
 
             var client2 = client ?? new TrialClient();
-            var answer = await client2.AskAsync(TrialStatements.A(), TrialManager.RecordedStart(), cancellationToken);
+            var answer = await client2.AskAsync(TrialStatements.Machine(), TrialManager.RecordedStart(), cancellationToken);
 
             if (answer.Outcome != TrialSyncOutcome.Recorded)
             {

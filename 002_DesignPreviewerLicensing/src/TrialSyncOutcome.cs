@@ -11,5 +11,5 @@ public enum TrialSyncOutcome
     NotNeeded,
     Recorded,
     Unreachable,
-    Refused
+    Unavailable
 }
