@@ -54,13 +54,15 @@ public class ImagingTests
     }
 
     [Theory]
-    [InlineData("<image href=\"http://example.invalid/a.png\" width=\"10\" height=\"10\"/>")]
-    [InlineData("<rect width=\"10\" height=\"10\" style=\"fill:url(http://example.invalid/p.svg#p)\"/>")]
-    public void SvgWithExternalReference_IsRefused(string element)
+    [InlineData("<image href=\"http://example.invalid/a.png\" width=\"10\" height=\"10\"/>", true)]
+    [InlineData("<rect width=\"10\" height=\"10\" style=\"fill:url(http://example.invalid/p.svg#p)\"/>", false)]
+    public void SvgWithExternalReference_IsStrippedOrRefused(string element, bool rendered)
     {
         var svg = Encoding.UTF8.GetBytes("<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"10\" height=\"10\">" + element + "</svg>");
-        Assert.Null(SvgSafety.Check(svg));
-        Assert.Null(SvgRenderer.RenderToPng(svg, 32, TimeSpan.FromSeconds(30)));
+        var safe = SvgSafety.Check(svg);
+        Assert.Equal(rendered, safe is not null);
+        Assert.DoesNotContain("example.invalid", Encoding.UTF8.GetString(safe ?? []));
+        Assert.Equal(rendered, SvgRenderer.RenderToPng(svg, 32, TimeSpan.FromSeconds(30)) is not null);
     }
 
     [Theory]
