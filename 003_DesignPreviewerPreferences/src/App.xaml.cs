@@ -188,17 +188,17 @@ internal static class MaintenanceRunner
     {
         var status = new LicenseService().GetStatus();
         Log($"RunCore: state={status.State}");
-        // For TrialExpired the period is the stored ShellStateA value. For Expired it is built
+        // For TrialExpired the period is the stored ShellStateA value. For SubscriptionEnded it is built
         // from serial and expiry ticks, so renewing or changing the serial yields a new string. A
         // null expiry leaves the ticks part empty, for example "licence:X:".
         var period = status.State switch
         {
             LicenseState.TrialExpired => ProtectedStorage.Read("ShellStateA"),
-            LicenseState.Expired => $"licence:{status.Serial}:{status.ExpiresUtc?.UtcTicks}", // a new serial or expiry starts a new period
+            LicenseState.SubscriptionEnded => $"licence:{status.Serial}:{status.ExpiresUtc?.UtcTicks}", // a new serial or expiry starts a new period
             _ => null
         };
         // Every other state returns null whatever period holds.
-        if (status.State is not LicenseState.TrialExpired and not LicenseState.Expired) return null;
+        if (status.State is not LicenseState.TrialExpired and not LicenseState.SubscriptionEnded) return null;
         // With no recorded trial start there is nothing to compare against, so no clear is asked
         // for.
         if (period == null)

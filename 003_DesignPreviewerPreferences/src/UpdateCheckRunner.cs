@@ -159,11 +159,11 @@ internal static class UpdateCheckRunner
                     return false;
                 }
 
-                if (notice is LicenseNotice.TrialExpired && outcome != LicenseSyncOutcome.HasLicence)
+                if (notice is LicenseNotice.TrialExpired && outcome == LicenseSyncOutcome.Unchanged)
                 {
-                    // A card that still reads as expired is shown only when the sync reported a
-                    // licence. Otherwise nothing is shown, and false lets the update check
-                    // proceed.
+                    // A card that still reads as expired is held back only when the sync found an
+                    // active licence, and false lets the update check proceed. With no licence
+                    // held the sync answers NoLicence without a request, and the card is shown.
                     return false;
                 }
             }
