@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using DesignPreviewer.Preferences;
 
 namespace DesignPreviewer.Tests;
@@ -44,32 +41,12 @@ public class UpdateCheckInstallTests
     public async Task DownloadAndRun_FailsOnABadDownload_AndRemovesAPartialThatFailedItsChecksum(long published, string reason)
     {
         var installer = $"Setup-{published}.exe";
-        var update = new AvailableUpdate("2.1.0", "https://site.example", Serve(new byte[32]) + installer, published, new string('0', 64));
 
-        var result = await UpdateInstaller.DownloadAndRunAsync(update);
+        var result = await Loopback.Serve(200, new string('x', 32), url => UpdateInstaller.DownloadAndRunAsync(
+            new AvailableUpdate("2.1.0", "https://site.example", url + installer, published, new string('0', 64))));
 
         Assert.Equal(UpdateInstallResult.Failed(reason), result);
         // An over-long download is stopped before the checksum, and its partial file is cleared by the next attempt.
         if (published == 32) Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "DesignPreviewer-Update", installer + ".part")));
-    }
-
-    /// Answers one request on a loopback port with the body, and returns the address to ask.
-    private static string Serve(byte[] body)
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            using var client = await listener.AcceptTcpClientAsync();
-            var stream = client.GetStream();
-            var request = new StringBuilder();
-            var buffer = new byte[4096];
-            for (int read; !request.ToString().Contains("\r\n\r\n") && (read = await stream.ReadAsync(buffer)) > 0;)
-                request.Append(Encoding.ASCII.GetString(buffer, 0, read));
-            await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
-            await stream.WriteAsync(body);
-            listener.Stop();
-        });
-        return $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
     }
 }
