@@ -13,7 +13,7 @@ using DesignPreviewer.Licensing;
 
 namespace DesignPreviewer.Preferences;
 
-/// The preferences: licence status, serial entry and updates.
+/// <summary>The preferences: licence status, serial entry and updates.</summary>
 internal sealed class MainWindow : Window
 {
     private readonly TextBlock _licence = Line();
