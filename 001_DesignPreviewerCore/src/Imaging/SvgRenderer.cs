@@ -46,8 +46,8 @@ public static class SvgRenderer
   private const float HairlineFactor = 0.03f;
 
   // At most two render threads run at once, and while two timed-out renders are still running
-  // no new render starts. Content whose render timed out is refused for the remaining session
-  // via the ConcurrentDictionary below.
+  // no new render starts. Content whose render timed out with the whole limit to itself is
+  // refused for the remaining session via the ConcurrentDictionary below.
   private static readonly SemaphoreSlim RenderGate = new(2, 2);
   /// <summary>
   /// Keyed by ContentDigest and capped at 4096 entries in RenderToPng.
@@ -137,8 +137,9 @@ public static class SvgRenderer
     try
     {
       // The permit taken here is released by the render thread's finally, or below if the start
-      // fails.
-      if (!RenderGate.Wait(timeLimit))
+      // fails. A render that had to wait for it gets less than the whole limit.
+      var waitedForGate = !RenderGate.Wait(TimeSpan.Zero);
+      if (waitedForGate && !RenderGate.Wait(timeLimit))
       {
         return null;
       }
@@ -202,8 +203,9 @@ public static class SvgRenderer
         abandonedWhileWaitingForGate = true;
         Interlocked.Increment(ref _orphanedRenders);
       }
-      // Beyond 4096 entries, timed-out content is no longer remembered.
-      if (AbandonedDigests.Count < 4096)
+      // Beyond 4096 entries, timed-out content is no longer remembered, and a render cut short by
+      // the gate wait says nothing of its content.
+      if (!waitedForGate && AbandonedDigests.Count < 4096)
       {
         AbandonedDigests.TryAdd(digest, value: true);
       }

@@ -18,11 +18,11 @@ public static class SvgSafety
     private const long MaxDtdEntityCharacters = 1_000_000L;
 
     private static readonly Regex ExternalFunctionIriRegex = new(
-        @"(?<![_\p{L}\p{N}-])url\(\s*([""']?)(?!\#)(?<target>[^)""']*)\1\s*\)",
+        @"(?<![_\p{L}\p{N}-])url\(\s*([""']?)(?!\#)(?<target>[^)""']+)\1\s*\)",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     private static readonly Regex ExternalStyleImportRegex = new(
-        @"(?<![_\p{L}\p{N}-])@import\s+(?:url\(\s*(?<quote>[""']?)(?<target>[^)""']*)\k<quote>\s*\)|(?<quote>[""'])(?<target>[^""']*)\k<quote>)",
+        @"(?<![_\p{L}\p{N}-])@import\s+(?:url\(\s*(?<quote>[""']?)(?<target>[^)""']*)\k<quote>\s*\)|(?<quote>[""'])(?<target>[^""']+)\k<quote>)",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     private static readonly Regex ExternalHrefAttributeRegex = new(
@@ -57,7 +57,7 @@ public static class SvgSafety
             if (!hasExternalReferences) return svg;
             var text = Decode(svg);
             text = ExternalStyleImportRegex.Replace(text, "@import \"\"");
-            text = ExternalFunctionIriRegex.Replace(text, "url(\"\")");
+            text = ExternalFunctionIriRegex.Replace(text, "url()");
             text = ExternalHrefAttributeRegex.Replace(text, "${quote}${quote}");
             var sanitized = new UTF8Encoding(false).GetBytes(EncodeUtf8(text));
             return Analyze(sanitized, out var sanitizedHasReferences) && !sanitizedHasReferences ? sanitized : null;
@@ -101,7 +101,7 @@ public static class SvgSafety
                 ancestors.Pop();
 
             string? id = null;
-            string? href = null;
+            string? classes = reader.GetAttribute("class");
             var inlineStyles = new List<string>();
             if (reader.MoveToFirstAttribute())
             {
@@ -115,11 +115,11 @@ public static class SvgSafety
                     }
                     else if (name == "href")
                     {
-                        href = value;
+                        AddFragmentIdReference(value, inlineStyles);
                     }
                     else if (name == "style")
                     {
-                        AddFragmentIdReference(value, inlineStyles);
+                        AddCssUrlIdReferences(value, inlineStyles);
                     }
                     else
                     {
@@ -131,7 +131,7 @@ public static class SvgSafety
                         hasExternalReferences = true;
                     }
 
-                    if (name == "style" && ExternalFunctionIriRegex.IsMatch(value))
+                    if (ExternalFunctionIriRegex.IsMatch(value))
                     {
                         hasExternalReferences = true;
                     }
@@ -149,7 +149,7 @@ public static class SvgSafety
             if (selectorMatchWork > MaxSelectorMatches) return false;
             foreach (var rule in css.Rules)
             {
-                if (!rule.Matches(reader.LocalName, id, href)) continue;
+                if (!rule.Matches(reader.LocalName, id, classes)) continue;
                 inlineStyles.AddRange(rule.Ids);
             }
 
@@ -191,7 +191,7 @@ public static class SvgSafety
             }
 
             var css = StyleElementRegex.Replace(reader.ReadInnerXml(), "");
-            if (ExternalFunctionIriRegex.IsMatch(css)) hasExternalReference = true;
+            if (ExternalFunctionIriRegex.IsMatch(css) || ExternalStyleImportRegex.IsMatch(css)) hasExternalReference = true;
             AddCssUrlIdReferences(css, internalIds);
             foreach (Match blockMatch in CssBlockRegex.Matches(css))
             {
@@ -316,6 +316,6 @@ public static class SvgSafety
 
     private static string EncodeUtf8(string value)
     {
-        return Regex.Replace(value, @"\\*(?:""|')", "\"", RegexOptions.CultureInvariant);
+        return Regex.Replace(value, @"\\*(""|')", "$1", RegexOptions.CultureInvariant);
     }
 }

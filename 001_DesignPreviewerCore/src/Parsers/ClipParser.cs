@@ -76,7 +76,7 @@ public static class ClipParser
 
             long chunkLength = BinaryPrimitives.ReadInt64BigEndian(hdr.AsSpan(8, 8));
             long dataStart = pos + ChunkHeader;
-            if (chunkLength < 0 || dataStart + chunkLength > fileLength) return false; // corrupt
+            if (chunkLength < 0 || chunkLength > fileLength - dataStart) return false; // corrupt
 
             if (hdr.AsSpan(4, 4).SequenceEqual("SQLi"u8))
             { offset = dataStart; length = chunkLength; return true; }

@@ -132,7 +132,8 @@ public static class PdfParser
         }
 
         var (baseName, _, lookupObject) = indexed.Value;
-        if (ColorSpaceComponentCount(baseName) is null || lookupObject is null)
+        var baseComponents = ColorSpaceComponentCount(baseName);
+        if (baseComponents is null || lookupObject is null)
         {
             return null;
         }
@@ -151,8 +152,10 @@ public static class PdfParser
             return null;
         }
 
+        // The lookup holds one entry in the base space per index; ConvertToRgb24 reads RGB entries.
         var palette = PdfTokenHelper.ApplyFilters(lookupData, lookupFilters);
-        return new ColorSpace(1, palette);
+        var rgbPalette = ConvertToRgb24(palette, palette.Length / baseComponents.Value, 1, new ColorSpace(baseComponents.Value, null));
+        return rgbPalette is null ? null : new ColorSpace(1, rgbPalette);
     }
 
     private static int? ColorSpaceComponentCount(string name) => name switch

@@ -44,13 +44,18 @@ internal static class PdfTokenHelper
 
     /// <summary>
     /// The body lies between the object-definition marker and the next endobj. Only the first
-    /// marker match is used.
+    /// marker match that no digit precedes is used, so object 5 is not found inside "15 0 obj".
     /// </summary>
     public static (int BodyStart, int BodyEnd)? FindObjectBody(byte[] data, int objectNumber)
     {
         var encoding = Encoding.ASCII;
         var bytes = encoding.GetBytes(CoreLocalization.XrefObjectDefinition(objectNumber));
         var objectMarker = IndexOf(data, bytes, 0);
+        while (objectMarker > 0 && IsDigit(data[objectMarker - 1]))
+        {
+            objectMarker = IndexOf(data, bytes, objectMarker + 1);
+        }
+
         if (objectMarker < 0)
         {
             return null;
@@ -207,7 +212,7 @@ internal static class PdfTokenHelper
 
                     result.Add(Encoding.ASCII.GetString(data, nameStart, value - nameStart));
                 }
-                else
+                else if (value < end && data[value] != (byte)']')
                 {
                     value++;
                 }
@@ -249,7 +254,10 @@ internal static class PdfTokenHelper
             index++;
         }
 
-        var declaredLength = ReadInt(data, start, end, CoreLocalization.PdfLength.TrimStart('/'));
+        // An indirect /Length ("7 0 R") gives the object number, not the length, so it is not used.
+        var declaredLength = ReadReference(data, start, end, CoreLocalization.PdfLength.TrimStart('/')) is null
+            ? ReadInt(data, start, end, CoreLocalization.PdfLength.TrimStart('/'))
+            : null;
         var endStreamKeyword = IndexOf(data, "endstream"u8.ToArray(), index);
         if (endStreamKeyword < 0)
         {

@@ -153,7 +153,7 @@ public sealed class SqliteReader
             }
 
             // CREATE TABLE 中普通列的顺序决定记录中的存储顺序。
-            var columnOrder = ParseCreateTable(createSql);
+            var columnOrder = ParseCreateTable(createSql, out int rowIdColumn);
             if (columnOrder == null)
             {
                 return null;
@@ -162,7 +162,7 @@ public sealed class SqliteReader
             var rows = new List<Dictionary<string, object?>>();
             // WalkTable yields lazily in left-to-right b-tree order, so pages are read only as
             // this loop pulls rows.
-            foreach (var row in WalkTable(rootPage))
+            foreach (var row in WalkTable(rootPage, rowIdColumn))
             {
                 var dict = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
                 // Record value i pairs with parsed column i. A record holding fewer values than
@@ -198,7 +198,7 @@ public sealed class SqliteReader
     }
 
     /// <summary>DFS 遍历表 b-tree 的所有叶子页记录；结果为解码后的完整 cell 列列表。</summary>
-    private IEnumerable<List<object?>> WalkTable(long rootPage)
+    private IEnumerable<List<object?>> WalkTable(long rootPage, int rowIdColumn = -1)
     {
         // visited 防止页链成环导致的无限遍历；同一页被第二次访问即视为损坏。
         var visited = new HashSet<long>();
@@ -227,7 +227,7 @@ public sealed class SqliteReader
                 for (int i = 0; i < cellCount; i++)
                 {
                     int cellPtr = CellPointer(pageData, headerOffset + 8, i);
-                    yield return ParseLeafCell(pageData, cellPtr);
+                    yield return ParseLeafCell(pageData, cellPtr, rowIdColumn);
                 }
             }
             else if (pageType == 5)
@@ -293,12 +293,13 @@ public sealed class SqliteReader
     /// <remarks>
     /// BLOB 列不做物化：以 <see cref="BlobRef"/> 保留指针，只在真正需要时才读出。
     /// </remarks>
-    private List<object?> ParseLeafCell(byte[] pageData, int cellPtr)
+    private List<object?> ParseLeafCell(byte[] pageData, int cellPtr, int rowIdColumn)
     {
         int p = cellPtr;
-        // Reads the payload length, then skips the rowid varint, which is not returned.
+        // Reads the payload length, then the rowid, which is returned only as the value of the
+        // column at rowIdColumn.
         long payloadLength = ReadVarInt(pageData, ref p);
-        ReadVarInt(pageData, ref p);
+        long rowId = ReadVarInt(pageData, ref p);
         if (payloadLength < 0 || payloadLength > int.MaxValue)
         {
             throw new SqliteFormatException();
@@ -338,7 +339,14 @@ public sealed class SqliteReader
             firstOverflow = BinaryPrimitives.ReadUInt32BigEndian(pageData.AsSpan(p + (int)local, 4));
         }
 
-        return ParseRecord(localPayload, payloadLength, firstOverflow);
+        var values = ParseRecord(localPayload, payloadLength, firstOverflow);
+        // An INTEGER PRIMARY KEY column is an alias of the rowid, and its record holds NULL.
+        if (rowIdColumn >= 0 && rowIdColumn < values.Count && values[rowIdColumn] == null)
+        {
+            values[rowIdColumn] = rowId;
+        }
+
+        return values;
     }
 
     private List<object?> ParseRecord(byte[] localPayload, long recordLength, uint firstOverflow)
@@ -643,8 +651,10 @@ public sealed class SqliteReader
     /// 从 CREATE TABLE 语句提取普通列名（跳过约束行）。括号内的逗号不作为分隔符；
     /// 以约束关键字开头的定义不视为列。
     /// </summary>
-    internal static List<string>? ParseCreateTable(string sql)
+    /// <param name="rowIdColumn">The index of the column declared INTEGER PRIMARY KEY, or -1.</param>
+    internal static List<string>? ParseCreateTable(string sql, out int rowIdColumn)
     {
+        rowIdColumn = -1;
         // The first '(' and the last ')' bound the column list, so text after the final
         // parenthesis is ignored.
         int open = sql.IndexOf('(');
@@ -675,7 +685,7 @@ public sealed class SqliteReader
 
             if (c == ',' && depth == 0)
             {
-                AddColumnCell(cell.ToString(), columns);
+                AddColumnCell(cell.ToString(), columns, ref rowIdColumn);
                 cell.Clear();
             }
             else
@@ -685,11 +695,11 @@ public sealed class SqliteReader
         }
 
         // The text after the last top-level comma is the final definition.
-        AddColumnCell(cell.ToString(), columns);
+        AddColumnCell(cell.ToString(), columns, ref rowIdColumn);
         return columns;
     }
 
-    private static void AddColumnCell(string cell, List<string> list)
+    private static void AddColumnCell(string cell, List<string> list, ref int rowIdColumn)
     {
         string trimmed = cell.Trim();
         if (trimmed.Length == 0)
@@ -706,6 +716,13 @@ public sealed class SqliteReader
         if (upper is AC.o or AC.p or AC.cV or AC.cW or AC.cX)
         {
             return; // 约束
+        }
+
+        // "id INTEGER PRIMARY KEY" makes id the rowid's alias.
+        string[] words = trimmed.ToUpperInvariant().Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length > 2 && words[1] == "INTEGER" && Array.IndexOf(words, AC.p) > 1)
+        {
+            rowIdColumn = list.Count;
         }
 
         // Trims quoting characters from both ends: "Name" and [Name] both become Name.

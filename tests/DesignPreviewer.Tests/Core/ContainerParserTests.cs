@@ -130,4 +130,13 @@ public class ContainerParserTests
         var file = Clip((8000, 6000, Png(1, 1)), (2000, 1500, png), (20, 15, Png(1, 1)));
         Assert.Equal(png, ClipParser.ExtractPreview(new MemoryStream(file)));
     }
+
+    [Fact]
+    public void Sqlite_IntegerPrimaryKey_ReadsAsTheRowid()
+    {
+        // The SQLi chunk's data starts at 96; the 16-byte footer chunk follows it.
+        var file = Clip((1, 1, [1]), (2, 2, [2]));
+        var reader = SqliteReader.Open(new MemoryStream(file), 96, file.Length - 112)!;
+        Assert.Equal([1L, 2L], reader.ReadTable("CanvasPreview", ["_PW_ID"])!.Select(row => (long)row["_PW_ID"]!));
+    }
 }

@@ -55,7 +55,10 @@ public class ImagingTests
 
     [Theory]
     [InlineData("<image href=\"http://example.invalid/a.png\" width=\"10\" height=\"10\"/>", true)]
-    [InlineData("<rect width=\"10\" height=\"10\" style=\"fill:url(http://example.invalid/p.svg#p)\"/>", false)]
+    [InlineData("<rect width=\"10\" height=\"10\" style=\"fill:url(http://example.invalid/p.svg#p)\"/>", true)]
+    [InlineData("<rect width=\"10\" height=\"10\" fill=\"url(http://example.invalid/p.svg#p)\"/>", true)]
+    [InlineData("<style>@import \"http://example.invalid/a.css\";</style><rect width=\"10\" height=\"10\"/>", true)]
+    [InlineData("<image href='http://example.invalid/a.png' width='10' height='10' class='say \"hi\"'/>", true)]
     public void SvgWithExternalReference_IsStrippedOrRefused(string element, bool rendered)
     {
         var svg = Encoding.UTF8.GetBytes("<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"10\" height=\"10\">" + element + "</svg>");
@@ -63,6 +66,16 @@ public class ImagingTests
         Assert.Equal(rendered, safe is not null);
         Assert.DoesNotContain("example.invalid", Encoding.UTF8.GetString(safe ?? []));
         Assert.Equal(rendered, SvgRenderer.RenderToPng(svg, 32, TimeSpan.FromSeconds(30)) is not null);
+    }
+
+    [Theory]
+    [InlineData("<use id=\"a\" href=\"#b\"/><use id=\"b\" href=\"#a\"/>")]
+    [InlineData("<linearGradient id=\"a\" style=\"fill:url(#b)\"/><linearGradient id=\"b\" style=\"fill:url(#a)\"/>")]
+    [InlineData("<style>.c { fill: url(#a) }</style><pattern id=\"a\" class=\"c\"/>")]
+    public void SvgWithReferenceCycle_IsRefused(string elements)
+    {
+        var svg = Encoding.UTF8.GetBytes("<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"10\" height=\"10\">" + elements + "</svg>");
+        Assert.Null(SvgSafety.Check(svg));
     }
 
     [Theory]

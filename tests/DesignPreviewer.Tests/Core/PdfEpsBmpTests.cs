@@ -13,6 +13,8 @@ public class PdfEpsBmpTests
     [InlineData("/DeviceGray", "80 40", "808080 404040")]
     [InlineData("/DeviceCMYK", "00FFFF00 000000FF", "0000FF 000000")]
     [InlineData("3 0 R", "01 00", "3C3228 1E140A")] // Indexed over DeviceRGB, palette in object 4
+    [InlineData("5 0 R", "01 00", "F0F0F0 0A0A0A")] // Indexed over DeviceGray, palette in object 6
+    [InlineData("/DeviceRGB /Length 9 0 R", "FF0000 0000FF", "0000FF FF0000")] // an indirect /Length
     public void Pdf_FlateThumb_ComesBackAsBmp(string colorSpace, string pixels, string bgr)
     {
         var thumb = Thumb($"/Filter /FlateDecode /ColorSpace {colorSpace}", Zlib(Hex(pixels)))!;
@@ -82,11 +84,14 @@ public class PdfEpsBmpTests
         Assert.Null(BmpWriter.FromDib(dib, 3, dib.Length - 3));
     }
 
+    // Object 12 comes before object 2, whose marker it ends with.
     private static PdfThumbnail? Thumb(string dict, byte[] data) => PdfParser.ExtractThumbnail(new MemoryStream(Concat(
-        $"%PDF-1.4\n1 0 obj\n<< /Type /Page /Thumb 2 0 R >>\nendobj\n2 0 obj\n<< /Width 2 /Height 1 /BitsPerComponent 8 {dict} /Length {data.Length} >>\nstream\n",
+        $"%PDF-1.4\n1 0 obj\n<< /Type /Page /Thumb 2 0 R >>\nendobj\n12 0 obj\n<< /Type /Font >>\nendobj\n2 0 obj\n<< /Width 2 /Height 1 /BitsPerComponent 8 {dict} /Length {data.Length} >>\nstream\n",
         data,
         "\nendstream\nendobj\n3 0 obj\n[/Indexed /DeviceRGB 1 4 0 R]\nendobj\n4 0 obj\n<< /Length 6 >>\nstream\n",
         Hex("0A141E 28323C"),
+        "\nendstream\nendobj\n5 0 obj\n[/Indexed /DeviceGray 1 6 0 R]\nendobj\n6 0 obj\n<< /Length 2 >>\nstream\n",
+        Hex("0AF0"),
         "\nendstream\nendobj\n")));
 
     private static byte[] Concat(params object[] parts) =>
