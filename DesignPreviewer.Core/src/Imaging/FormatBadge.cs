@@ -105,35 +105,35 @@ public sealed record FormatBadge(string ResourceName, string PrimaryExtension)
         // PK - ZIP-based container, told apart by the entries near its start.
         if (head[0] == (byte)'P' && head[1] == (byte)'K')
         {
-            // ContainsAt searches the whole buffer, so a match depends on how many bytes the
+            // Contains searches the whole buffer, so a match depends on how many bytes the
             // caller read, and the first test in this order wins. An OpenDocument ZIP stores its
             // "mimetype" entry uncompressed, so the entry name is followed directly by its
             // content.
-            if (ContainsAt(head, "mimetypeapplication/vnd.oasis.opendocument.graphics"))
+            if (Contains(head, "mimetypeapplication/vnd.oasis.opendocument.graphics"))
             {
                 return OpenDocumentBadge;
             }
-            if (ContainsAt(head, "mimetypeapplication/vnd.adobe.indesign-idml-package"))
+            if (Contains(head, "mimetypeapplication/vnd.adobe.indesign-idml-package"))
             {
                 return InDesignFamily;
             }
-            if (ContainsAt(head, "application/vnd.adobe.sparkler.project+dcx") || ContainsAt(head, "application/vnd.adobe.sparkler.project+dcxucf"))
+            if (Contains(head, "application/vnd.adobe.sparkler.project+dcx") || Contains(head, "application/vnd.adobe.sparkler.project+dcxucf"))
             {
                 return XdBadge;
             }
-            if (ContainsAt(head, "vnd.adobe.incopy"))
+            if (Contains(head, "vnd.adobe.incopy"))
             {
                 return InCopyBadge;
             }
-            if (ContainsAt(head, "CorelDRAW") || ContainsAt(head, "metadata/coreldata.xml"))
+            if (Contains(head, "CorelDRAW") || Contains(head, "metadata/coreldata.xml"))
             {
                 return CorelDrawBadge;
             }
-            if (ContainsAt(head, "mimetypeapplication/x-krita") || ContainsAt(head, "application/x-krita"))
+            if (Contains(head, "mimetypeapplication/x-krita") || Contains(head, "application/x-krita"))
             {
                 return KritaBadge;
             }
-            if (ContainsAt(head, "canvas.fig") || ContainsAt(head, "fig-kiwi"))
+            if (Contains(head, "canvas.fig") || Contains(head, "fig-kiwi"))
             {
                 return FigmaBadge;
             }
@@ -147,11 +147,11 @@ public sealed record FormatBadge(string ResourceName, string PrimaryExtension)
         {
             // Illustrator is checked before InDesign, so a PDF containing both strings gets
             // IllustratorBadge.
-            if (ContainsAt(head, "Illustrator") || ContainsAt(head, "AIPrivateData") || ContainsAt(head, "AIMetaData"))
+            if (Contains(head, "Illustrator") || Contains(head, "AIPrivateData") || Contains(head, "AIMetaData"))
             {
                 return IllustratorBadge;
             }
-            if (ContainsAt(head, "InDesign"))
+            if (Contains(head, "InDesign"))
             {
                 return IndesignPackageBadge;
             }
@@ -175,7 +175,7 @@ public sealed record FormatBadge(string ResourceName, string PrimaryExtension)
         // %!PS - PostScript; Illustrator output gets the Illustrator badge.
         if (head[0] == (byte)'%' && head[1] == (byte)'!' && head[2] == (byte)'P' && head[3] == (byte)'S')
         {
-            if (ContainsAt(head, "Illustrator"))
+            if (Contains(head, "Illustrator"))
             {
                 return IllustratorBadge;
             }
@@ -192,14 +192,14 @@ public sealed record FormatBadge(string ResourceName, string PrimaryExtension)
     }
 
     /// <summary>
-    /// Despite its name, this does not check a fixed offset. It encodes the needle as ASCII and
+    /// Searches the whole buffer, not a fixed offset. It encodes the needle as ASCII and
     /// counts any non-negative result of PdfTokenHelper.IndexOf, searching from offset 0, as a
     /// match. The needle is encoded again on each call.
     /// </summary>
-    private static bool ContainsAt(byte[] h, string needle)
+    private static bool Contains(byte[] data, string needle)
     {
         var needleBytes = System.Text.Encoding.ASCII.GetBytes(needle);
-        return PdfTokenHelper.IndexOf(h, needleBytes, 0) >= 0;
+        return PdfTokenHelper.IndexOf(data, needleBytes, 0) >= 0;
     }
 
     /// <summary>

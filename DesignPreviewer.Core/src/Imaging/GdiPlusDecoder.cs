@@ -150,10 +150,9 @@ public static class GdiPlusDecoder
                 double scale = targetSize.Value / (double)Math.Max(content.Width, content.Height);
                 int newWidth = Math.Max(1, (int)Math.Round(content.Width * scale));
                 int newHeight = Math.Max(1, (int)Math.Round(content.Height * scale));
-                const int PixelFormat32BPP_ARGB = 2498570;
                 const int InterpolationModeHighQualityBicubic = 7;
                 const int PixelOffsetModeHighQuality = 4;
-                if (NativeMethods.GdipCreateBitmapFromScan0(newWidth, newHeight, 0, PixelFormat32BPP_ARGB, IntPtr.Zero, out resizedImage) == 0
+                if (NativeMethods.GdipCreateBitmapFromScan0(newWidth, newHeight, 0, PixelFormat32BppArgb, IntPtr.Zero, out resizedImage) == 0
                     && NativeMethods.GdipGetImageGraphicsContext(resizedImage, out resizedGraphics) == 0)
                 {
                     NativeMethods.GdipSetInterpolationMode(resizedGraphics, InterpolationModeHighQualityBicubic);
@@ -294,7 +293,7 @@ public static class GdiPlusDecoder
             Marshal.Copy(data.Scan0, buffer, 0, buffer.Length);
             // The blur reads the unmodified buffer and writes into the copy, so already-sharpened
             // neighbours never feed back into the kernel.
-            byte[] source = (byte[])buffer.Clone();
+            byte[] output = (byte[])buffer.Clone();
             // Amount in 8.8 fixed point; 0.35 becomes 90.
             int weight = (int)Math.Round(amount * 256);
             for (int y = 1; y < height - 1; y++)
@@ -302,23 +301,23 @@ public static class GdiPlusDecoder
                 int row = y * stride;
                 for (int x = 1; x < width - 1; x++)
                 {
-                    int o = row + x * 4;
+                    int offset = row + x * 4;
                     // Only the three colour channels change; alpha at offset 3 is left as is. The
                     // one-pixel outer border is never touched.
                     for (int c = 0; c < 3; c++)
                     {
-                        int ci = buffer[o + c];
+                        int center = buffer[offset + c];
                         // 1-2-1 Gaussian weights sum to 16, hence the shift by 4.
-                        int blurred = (buffer[o - stride - 4 + c] + 2 * buffer[o - stride + c] + buffer[o - stride + 4 + c]
-                            + 2 * buffer[o - 4 + c] + 4 * ci + 2 * buffer[o + 4 + c]
-                            + buffer[o + stride - 4 + c] + 2 * buffer[o + stride + c] + buffer[o + stride + 4 + c]) >> 4;
-                        int sharpened = ci + ((ci - blurred) * weight >> 8);
-                        source[o + c] = (byte)Math.Clamp(sharpened, 0, 255);
+                        int blurred = (buffer[offset - stride - 4 + c] + 2 * buffer[offset - stride + c] + buffer[offset - stride + 4 + c]
+                            + 2 * buffer[offset - 4 + c] + 4 * center + 2 * buffer[offset + 4 + c]
+                            + buffer[offset + stride - 4 + c] + 2 * buffer[offset + stride + c] + buffer[offset + stride + 4 + c]) >> 4;
+                        int sharpened = center + ((center - blurred) * weight >> 8);
+                        output[offset + c] = (byte)Math.Clamp(sharpened, 0, 255);
                     }
                 }
             }
 
-            Marshal.Copy(source, 0, data.Scan0, source.Length);
+            Marshal.Copy(output, 0, data.Scan0, output.Length);
         }
         catch
         {
@@ -437,8 +436,8 @@ public static class GdiPlusDecoder
             };
             // DIB rows are padded to 4 bytes; width 5 gives 15 bytes padded to 16.
             var stride = ((width * 3) + 3) / 4 * 4;
-            var row = new byte[stride * height];
-            if (NativeMethods.GetDIBits(dc, hbitmap, 0, (uint)height, row, ref info, DibRgbColors) == 0)
+            var dibBits = new byte[stride * height];
+            if (NativeMethods.GetDIBits(dc, hbitmap, 0, (uint)height, dibBits, ref info, DibRgbColors) == 0)
                 return null;
 
             var pixels = new byte[width * height * 3];
@@ -448,9 +447,9 @@ public static class GdiPlusDecoder
                 int targetRow = y * width * 3;
                 for (var x = 0; x < width; x++)
                 {
-                    var blue = row[sourceRow + (x * 3)];
-                    var green = row[sourceRow + (x * 3) + 1];
-                    var red = row[sourceRow + (x * 3) + 2];
+                    var blue = dibBits[sourceRow + (x * 3)];
+                    var green = dibBits[sourceRow + (x * 3) + 1];
+                    var red = dibBits[sourceRow + (x * 3) + 2];
                     pixels[targetRow + (x * 3)] = red;
                     pixels[targetRow + (x * 3) + 1] = green;
                     pixels[targetRow + (x * 3) + 2] = blue;

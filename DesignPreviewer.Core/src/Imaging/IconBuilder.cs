@@ -22,13 +22,13 @@ public static class IconBuilder
     {
         try
         {
-            var images = new List<(int Size, byte[] Bgra)>();
+            var images = new List<(int Size, byte[] Frame)>();
             foreach (var size in Sizes)
             {
                 // The source is decoded again for every size.
-                var rgba = RenderFit(sourceImagePath, size);
-                if (rgba is null) return false;
-                images.Add((size, ToBmpFrame(size, rgba)));
+                var bgra = RenderFit(sourceImagePath, size);
+                if (bgra is null) return false;
+                images.Add((size, ToBmpFrame(size, bgra)));
             }
 
             WriteIco(images, outputIcoPath);
@@ -58,9 +58,9 @@ public static class IconBuilder
             // Fits the longer side to the canvas and centres it; the uncovered margin stays
             // transparent.
             double scale = canvas / (double)Math.Max(imageWidth, imageHeight);
-            int fitted = Math.Max(1, (int)Math.Round(imageWidth * scale));
+            int fittedWidth = Math.Max(1, (int)Math.Round(imageWidth * scale));
             int fittedHeight = Math.Max(1, (int)Math.Round(imageHeight * scale));
-            if (GdiPlus.GdipDrawImageRectI(graphics, image, (canvas - fitted) / 2, (canvas - fittedHeight) / 2, fitted, fittedHeight) != 0) return null;
+            if (GdiPlus.GdipDrawImageRectI(graphics, image, (canvas - fittedWidth) / 2, (canvas - fittedHeight) / 2, fittedWidth, fittedHeight) != 0) return null;
             return ReadBgra(target, canvas);
         }
         catch
@@ -122,7 +122,7 @@ public static class IconBuilder
         }
     }
 
-    private static void WriteIco(List<(int Size, byte[] Bgra)> images, string outputPath)
+    private static void WriteIco(List<(int Size, byte[] Frame)> images, string outputPath)
     {
         using var output = File.Create(outputPath);
         using var writer = new BinaryWriter(output);
@@ -142,15 +142,14 @@ public static class IconBuilder
             writer.Write((byte)0);
             writer.Write((ushort)1);
             writer.Write((ushort)32);
-            writer.Write(image.Bgra.Length);
+            writer.Write(image.Frame.Length);
             writer.Write(frameOffset);
-            frameOffset += image.Bgra.Length;
+            frameOffset += image.Frame.Length;
         }
 
         foreach (var image in images)
         {
-            var bmpFrame = image.Bgra;
-            writer.Write(bmpFrame);
+            writer.Write(image.Frame);
         }
     }
 

@@ -18,7 +18,7 @@ namespace DesignPreviewer.Core.Imaging;
 
 /// <summary>
 /// Tells whether Windows itself already marks an extension's icon with an application
-/// overlay, so the plan list only adds its own badge where Windows doesn't.
+/// overlay, so the previewer only adds its own badge where Windows doesn't.
 ///
 /// The decision reads the shell's association data for the extension. When that data
 /// carries an overlay value, the value decides. Otherwise the extension needs an
@@ -28,7 +28,7 @@ namespace DesignPreviewer.Core.Imaging;
 public static class ShellTypeOverlay
 {
   /// <summary>
-  /// Extensions the plan list badges with the overlay.
+  /// Extensions the previewer badges with the overlay.
   /// </summary>
   public static readonly IReadOnlyList<string> BadgedExtensions = new[]
   {
@@ -51,7 +51,7 @@ public static class ShellTypeOverlay
     // An entry answers only while younger than CacheRefresh; one stored at 10:00:00 answers until
     // 10:00:30, and later calls recompute it.
     if (Cache.TryGetValue(ext, out var hit)
-        && DateTime.UtcNow - hit.ComputedUtcTicksTime < CacheRefresh)
+        && DateTime.UtcNow - hit.ComputedUtc < CacheRefresh)
     {
       return hit.Value;
     }
@@ -62,7 +62,7 @@ public static class ShellTypeOverlay
   }
 
   /// <summary>
-  /// "ext=0/1;" per badged extension, freshly detected — the async plan-thumbnail cache
+  /// "ext=0/1;" per badged extension, freshly detected — the async thumbnail cache
   /// keys on this, so an extension whose app registration changes re-renders.
   /// </summary>
   public static string StateFingerprint()
@@ -92,7 +92,7 @@ public static class ShellTypeOverlay
   /// Ignoring case lets ".SVG" and ".svg" share one entry, which holds the answer and the UTC time
   /// it was computed.
   /// </summary>
-  private static readonly ConcurrentDictionary<string, (bool Value, DateTime ComputedUtcTicksTime)> Cache
+  private static readonly ConcurrentDictionary<string, (bool Value, DateTime ComputedUtc)> Cache
       = new(StringComparer.OrdinalIgnoreCase);
 
   /// <summary>HRESULT_FROM_WIN32(ERROR_NO_ASSOCIATION).</summary>

@@ -43,7 +43,7 @@ public static class SvgRenderer
   /// <summary>
   /// For a 1000×400 drawing the blur limit is 1000 × 0.03 = 30.
   /// </summary>
-  private const float HairlineFactor = 0.03f;
+  private const float BlurLimitFactor = 0.03f;
 
   // At most two render threads run at once, and while two timed-out renders are still running
   // no new render starts. Content whose render timed out with the whole limit to itself is
@@ -60,8 +60,8 @@ public static class SvgRenderer
   private static int _orphanedRenders;
 
   // Loads the installed font collection once before the first render.
-  private static readonly System.Lazy<bool> DrawingStackLoaded =
-      new(() => { try { using System.Drawing.Text.InstalledFontCollection k = new(); foreach (System.Drawing.FontFamily family in k.Families) { family.Dispose(); } } catch { } return true; },
+  private static readonly System.Lazy<bool> FontsLoaded =
+      new(() => { try { using System.Drawing.Text.InstalledFontCollection fonts = new(); foreach (System.Drawing.FontFamily family in fonts.Families) { family.Dispose(); } } catch { } return true; },
       LazyThreadSafetyMode.ExecutionAndPublication);
 
   /// <summary>
@@ -130,7 +130,7 @@ public static class SvgRenderer
     if (safe == null) return null;
 
     // The fonts load before the stopwatch starts, so that time isn't charged to the limit.
-    _ = DrawingStackLoaded.Value;
+    _ = FontsLoaded.Value;
 
     // Gate wait and render share timeLimit: with 1 s and 300 ms spent waiting, 700 ms remain.
     var stopwatch = Stopwatch.StartNew();
@@ -148,7 +148,7 @@ public static class SvgRenderer
       object abortLock = new();
       // The flag and done change under abortLock, so the caller either sees completion or marks
       // abandonment, and only counted orphans are decremented.
-      bool abandonedWhileWaitingForGate = false;
+      bool abandoned = false;
       var thread = new Thread(() =>
       {
         try
@@ -164,7 +164,7 @@ public static class SvgRenderer
           RenderGate.Release();
           lock (abortLock)
           {
-            if (abandonedWhileWaitingForGate)
+            if (abandoned)
             {
               Interlocked.Decrement(ref _orphanedRenders);
             }
@@ -188,8 +188,8 @@ public static class SvgRenderer
         return null;
       }
       // Remaining budget; when the gate wait used all of it, there is no wait.
-      var gateTimeout = timeLimit - stopwatch.Elapsed;
-      if (gateTimeout > TimeSpan.Zero && done.Wait(gateTimeout))
+      var remaining = timeLimit - stopwatch.Elapsed;
+      if (remaining > TimeSpan.Zero && done.Wait(remaining))
       {
         return rendered;
       }
@@ -200,7 +200,7 @@ public static class SvgRenderer
         {
           return rendered;
         }
-        abandonedWhileWaitingForGate = true;
+        abandoned = true;
         Interlocked.Increment(ref _orphanedRenders);
       }
       // Beyond 4096 entries, timed-out content is no longer remembered, and a render cut short by
@@ -244,9 +244,9 @@ public static class SvgRenderer
   /// Removes elements whose filter holds a Gaussian blur wider than a small fraction of the
   /// larger image dimension.
   /// </summary>
-  private static void DropHairlineOnlyFilters(SvgDocument doc, SizeF dimensions)
+  private static void DropWideBlurElements(SvgDocument doc, SizeF dimensions)
   {
-    float hairlineLimit = Math.Max(dimensions.Width, dimensions.Height) * HairlineFactor;
+    float blurLimit = Math.Max(dimensions.Width, dimensions.Height) * BlurLimitFactor;
     var drop = new List<SvgElement>();
     foreach (var element in doc.Descendants().OfType<SvgVisualElement>())
     {
@@ -268,7 +268,7 @@ public static class SvgRenderer
       }
       // Any blur with a standard deviation component above the limit drops the element.
       if (filter.Descendants().OfType<SvgGaussianBlur>()
-          .Any(blur => blur.StdDeviation.Any(value => value > hairlineLimit)))
+          .Any(blur => blur.StdDeviation.Any(value => value > blurLimit)))
       {
         drop.Add(element);
       }
@@ -300,7 +300,7 @@ public static class SvgRenderer
         dimensions = new SizeF(targetSize, targetSize);
       }
       // Elements with very wide blur filters are dropped before rendering.
-      DropHairlineOnlyFilters(document, dimensions);
+      DropWideBlurElements(document, dimensions);
       // For 800×400 and target 256, scale is 0.32, giving a 256×128 surface.
       double scale = targetSize / Math.Max(dimensions.Width, dimensions.Height);
       // Clamping keeps each side between 1 and 2048 pixels.

@@ -59,7 +59,7 @@ public static class SvgSafety
             text = ExternalStyleImportRegex.Replace(text, "@import \"\"");
             text = ExternalFunctionIriRegex.Replace(text, "url()");
             text = ExternalHrefAttributeRegex.Replace(text, "${quote}${quote}");
-            var sanitized = new UTF8Encoding(false).GetBytes(EncodeUtf8(text));
+            var sanitized = new UTF8Encoding(false).GetBytes(UnescapeQuotes(text));
             return Analyze(sanitized, out var sanitizedHasReferences) && !sanitizedHasReferences ? sanitized : null;
         }
         catch
@@ -102,7 +102,7 @@ public static class SvgSafety
 
             string? id = null;
             string? classes = reader.GetAttribute("class");
-            var inlineStyles = new List<string>();
+            var referencedIds = new List<string>();
             if (reader.MoveToFirstAttribute())
             {
                 do
@@ -115,15 +115,15 @@ public static class SvgSafety
                     }
                     else if (name == "href")
                     {
-                        AddFragmentIdReference(value, inlineStyles);
+                        AddFragmentIdReference(value, referencedIds);
                     }
                     else if (name == "style")
                     {
-                        AddCssUrlIdReferences(value, inlineStyles);
+                        AddCssUrlIdReferences(value, referencedIds);
                     }
                     else
                     {
-                        AddCssUrlIdReferences(value, inlineStyles);
+                        AddCssUrlIdReferences(value, referencedIds);
                     }
 
                     if (name == "href" && IsExternalHref(value))
@@ -142,7 +142,7 @@ public static class SvgSafety
 
             if (reader.LocalName == "style")
             {
-                inlineStyles.AddRange(css.Ids);
+                referencedIds.AddRange(css.Ids);
             }
 
             selectorMatchWork += css.Rules.Count;
@@ -150,7 +150,7 @@ public static class SvgSafety
             foreach (var rule in css.Rules)
             {
                 if (!rule.Matches(reader.LocalName, id, classes)) continue;
-                inlineStyles.AddRange(rule.Ids);
+                referencedIds.AddRange(rule.Ids);
             }
 
             if (id is { Length: > 0 })
@@ -160,14 +160,13 @@ public static class SvgSafety
                 ancestors.Push((depth, id));
             }
 
-            foreach (var referenced in inlineStyles)
+            foreach (var referenced in referencedIds)
             {
                 foreach (var ancestor in ancestors)
                 {
-                    var ancestorId = ancestor.Id;
                     // If styling references this element then the ancestor
                     // depends on whatever it references
-                    dependencies[ancestorId].Add(referenced);
+                    dependencies[ancestor.Id].Add(referenced);
                 }
             }
             if (dependencies.Count > MaxIdReferences) return false;
@@ -314,7 +313,7 @@ public static class SvgSafety
         return reader.ReadToEnd();
     }
 
-    private static string EncodeUtf8(string value)
+    private static string UnescapeQuotes(string value)
     {
         return Regex.Replace(value, @"\\*(""|')", "$1", RegexOptions.CultureInvariant);
     }
