@@ -1,7 +1,7 @@
 /*
  * Decodes the thumbnail of a blend-format file by first turning a bounded prefix of the stream
  * into plain bytes. FindThumbnail then parses the file header and walks the block headers,
- * skipping REND blocks until it reaches a TEST block. Raw reorders that block's bottom-up RGBA
+ * skipping REND blocks until it reaches a TEST block. DecodeTestBlock reorders that block's bottom-up RGBA
  * rows and passes them to PngWriter.FromRgba. If the walk runs off the end of a prefix that filled
  * its window completely, the whole process repeats from offset zero with the larger window.
  */
@@ -39,7 +39,7 @@ public static class BlendParser
         return false;
     }
 
-    static bool IsUncompressed(ReadOnlySpan<byte> c) => c.Length >= 7 && c.Slice(0, 7).SequenceEqual("BLENDER"u8);
+    static bool IsUncompressed(ReadOnlySpan<byte> data) => data.Length >= 7 && data.Slice(0, 7).SequenceEqual("BLENDER"u8);
 
     public static byte[]? ExtractThumbnail(Stream stream)
     {
@@ -105,71 +105,71 @@ public static class BlendParser
     public static byte[]? FindThumbnail(ReadOnlySpan<byte> data)
         => FindThumbnail(data, out _);
 
-    static byte[]? FindThumbnail(ReadOnlySpan<byte> c, out bool truncated)
+    static byte[]? FindThumbnail(ReadOnlySpan<byte> data, out bool truncated)
     {
         truncated = false;
         // Only data that starts with the plain signature is parsed, so callers must decompress
         // first.
-        if (!IsUncompressed(c)) return null;
+        if (!IsUncompressed(data)) return null;
 
         // 17-byte header "BLENDER17-" with 'v'/'V' at 12 and 64-bit block sizes, or the 12-byte
         // header "BLENDER" + pointer size ('_' = 4, '-' = 8) + 'v'/'V' + version.
         int pos;
         bool little;
-        int hdr;
-        bool bhead4;
+        int blockHeaderSize;
+        bool largeBlockHeader;
         // The 17-byte header form uses 32-byte block headers with a 64-bit size at offset 16. The
         // 12-byte form uses 16 bytes plus the pointer size, with a 32-bit size at offset 4; with
         // 8-byte pointers that gives 24-byte block headers.
-        if (c.Length >= 17 && c[7] == '1' && c[8] == '7' && c[9] == '-')
+        if (data.Length >= 17 && data[7] == '1' && data[8] == '7' && data[9] == '-')
         {
-            little = c[12] == 'v';
-            if (!little && c[12] != 'V') return null;
+            little = data[12] == 'v';
+            if (!little && data[12] != 'V') return null;
             pos = 17;
-            hdr = 32;
-            bhead4 = true;
+            blockHeaderSize = 32;
+            largeBlockHeader = true;
         }
         else
         {
-            if (c.Length < 12) return null;
-            int ptrSize = c[7] == (byte)'-' ? 8 : c[7] == (byte)'_' ? 4 : 0;
+            if (data.Length < 12) return null;
+            int ptrSize = data[7] == '-' ? 8 : data[7] == '_' ? 4 : 0;
             if (ptrSize == 0) return null;
-            little = c[8] == (byte)'v';
-            if (!little && c[8] != (byte)'V') return null;
+            little = data[8] == 'v';
+            if (!little && data[8] != 'V') return null;
             pos = 12;
-            hdr = 16 + ptrSize;
-            bhead4 = false;
+            blockHeaderSize = 16 + ptrSize;
+            largeBlockHeader = false;
         }
 
         for (int i = 0; i < MaxScanBlocks; i++)
         {
             // Running past the buffer sets truncated so the caller can retry with a larger window;
             // a malformed block returns null without setting it.
-            if (pos + hdr > c.Length) { truncated = true; return null; }
-            var blockHead = c.Slice(pos, hdr);
+            if (pos + blockHeaderSize > data.Length) { truncated = true; return null; }
+            var blockHead = data.Slice(pos, blockHeaderSize);
             var code = blockHead.Slice(0, 4);
-            long size = bhead4 ? ReadInt64(blockHead.Slice(16, 8), little) : ReadInt32(blockHead.Slice(4, 4), little);
+            long size = largeBlockHeader ? ReadInt64(blockHead.Slice(16, 8), little) : ReadInt32(blockHead.Slice(4, 4), little);
             if (size < 0) return null;
 
             if (code.SequenceEqual("TEST"u8))
             {
-                long dataOff = pos + hdr;
+                long dataOff = pos + blockHeaderSize;
                 // A size below 8 cannot even hold the width and height.
                 if (size < 8 || size > MaxThumbAssumedSize) return null;
-                if (dataOff + size > c.Length) { truncated = true; return null; }
-                return Raw(c.Slice((int)dataOff, (int)size), little);
+                if (dataOff + size > data.Length) { truncated = true; return null; }
+                return DecodeTestBlock(data.Slice((int)dataOff, (int)size), little);
             }
             if (!code.SequenceEqual("REND"u8)) return null;
             // For example, a REND block at offset 12 with a 24-byte header and a size of 72 moves
             // pos to 108.
-            long next = pos + hdr + size;
-            if (next > c.Length) { truncated = true; return null; }
+            long next = pos + blockHeaderSize + size;
+            if (next > data.Length) { truncated = true; return null; }
             pos = (int)next;
         }
         return null;
     }
 
-    static byte[]? Raw(ReadOnlySpan<byte> d, bool little)
+    static byte[]? DecodeTestBlock(ReadOnlySpan<byte> d, bool little)
     {
         // The payload is width and height as 32-bit integers in the file's byte order, followed by
         // w*h*4 RGBA bytes; each side must be between 1 and 1024.

@@ -78,13 +78,13 @@ public static class CdrParser
     {
         // The depth limit stops the recursion on deeply nested LIST chunks.
         if (depth > MaxNestingDepth) return;
-        Span<byte> ch = stackalloc byte[8];
+        Span<byte> chunkHeader = stackalloc byte[8];
         Span<byte> peek = stackalloc byte[2];
         while (stream.Position < end)
         {
-            if (!ReadFully(stream, ch)) return;
-            uint id = BinaryPrimitives.ReadUInt32BigEndian(ch[..4]);
-            uint size = BinaryPrimitives.ReadUInt32LittleEndian(ch.Slice(4, 4));
+            if (!ReadFully(stream, chunkHeader)) return;
+            uint id = BinaryPrimitives.ReadUInt32BigEndian(chunkHeader[..4]);
+            uint size = BinaryPrimitives.ReadUInt32LittleEndian(chunkHeader.Slice(4, 4));
             long bodyStart = stream.Position;
             // RIFF bodies are padded to an even length, so a size of 41 takes 42 bytes and the
             // next chunk starts at bodyStart + 42.
@@ -140,10 +140,10 @@ public static class CdrParser
         if (data.Length < 26) return false;
         // The value at offset 2, the BMP file-size field, must not exceed the buffer length. The
         // width and the absolute height must each be between 1 and 20000.
-        uint headerSize = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(2, 4));
+        uint fileSize = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(2, 4));
         int w = BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(18, 4));
         int hRaw = BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(22, 4));
-        if (headerSize > data.Length || w is <= 0 or > MaxBmpDim) return false;
+        if (fileSize > data.Length || w is <= 0 or > MaxBmpDim) return false;
         // The absolute value is taken as a long so that int.MinValue cannot overflow.
         long h = Math.Abs((long)hRaw);
         return h > 0 && h <= MaxBmpDim;

@@ -25,7 +25,7 @@ public static class ClipParser
     const int ChunkHeader = 16;
     const int MaxChunks = 100_000;
     const long MaxPreviewBytes = 48L * 1024 * 1024; // cap on a single preview BLOB
-    const long MaxPreviewPerformanceBytes = 40_000_000; // largest canvas area (w * h) considered
+    const long MaxCanvasArea = 40_000_000; // largest canvas area (w * h) considered
 
     public static bool IsClip(ReadOnlySpan<byte> head)
         => head.Length >= 8 && head.Slice(0, 8).SequenceEqual("CSFCHUNK"u8);
@@ -41,12 +41,12 @@ public static class ClipParser
         var rows = reader.ReadTable("CanvasPreview", ["CanvasWidth", "CanvasHeight", "ImageData"]);
         if (rows == null || rows.Count == 0) return null;
         SqliteReader.BlobRef? best = null;
-        long bestPerformanceScore = -1;
+        long bestArea = -1;
         foreach (var row in rows)
         {
             // Rows with no BLOB in ImageData are skipped.
-            if (row.GetValueOrDefault("ImageData") is not SqliteReader.BlobRef bl) continue;
-            long total = bl.Total;
+            if (row.GetValueOrDefault("ImageData") is not SqliteReader.BlobRef blob) continue;
+            long total = blob.Total;
             if (total is <= 0 or > MaxPreviewBytes) continue;
             // Missing or non-integer sizes count as 0, so such rows score 0 and can still win when
             // nothing better exists. For example, between 2000x1500 (area 3,000,000) and 8000x6000
@@ -55,8 +55,8 @@ public static class ClipParser
             long h = row.GetValueOrDefault("CanvasHeight") as long? ?? 0;
             long area = w > 0 && h > 0 ? w * h : 0;
             // The strict comparison keeps the earlier row when two areas are equal.
-            if (area <= MaxPreviewPerformanceBytes && area > bestPerformanceScore)
-            { best = bl; bestPerformanceScore = area; }
+            if (area <= MaxCanvasArea && area > bestArea)
+            { best = blob; bestArea = area; }
         }
         // Read the chosen BLOB, capped at MaxPreviewBytes.
         return best?.Read(MaxPreviewBytes);
@@ -65,7 +65,7 @@ public static class ClipParser
     static bool FindSqliteChunk(Stream stream, long fileLength, out long offset, out long length)
     {
         offset = length = 0;
-        var hdr = new byte[16];
+        var hdr = new byte[ChunkHeader];
         long pos = HeaderSize;
         // The walk stops at the step cap or when a chunk header would not fit in the file.
         for (int step = 0; step < MaxChunks && pos + ChunkHeader <= fileLength; step++)

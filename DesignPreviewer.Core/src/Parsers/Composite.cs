@@ -15,8 +15,8 @@ public sealed class PsdComposite
 
 public static partial class PsdCompositeDecoder
 {
-    private const int MaxHeaderLength = 300_000;
-    private const int ComplexSkipLength = 56;
+    private const int MaxDimension = 300_000;
+    private const int MaxChannels = 56;
     private const int ShortLength = 2;
 
     public static PsdComposite? Decode(Stream stream, int targetSize, long maxWorkBytes, TimeSpan timeBudget)
@@ -31,40 +31,40 @@ public static partial class PsdCompositeDecoder
         }
     }
 
-    private static void WriteRgb(int mode, int channels, byte[][] rows, int i, byte[]? palette, Span<byte> bmpRow)
+    private static void WriteRgb(int mode, int depth, byte[][] rows, int i, byte[]? palette, Span<byte> rgb)
     {
         switch (mode)
         {
             case ColorModes.Rgb:
-                bmpRow[0] = ToByte(rows[0], i, channels);
-                bmpRow[1] = ToByte(rows[1], i, channels);
-                bmpRow[2] = ToByte(rows[2], i, channels);
+                rgb[0] = ToByte(rows[0], i, depth);
+                rgb[1] = ToByte(rows[1], i, depth);
+                rgb[2] = ToByte(rows[2], i, depth);
                 break;
             case ColorModes.Cmyk:
-                var ink = ToByte(rows[3], i, channels);
-                bmpRow[0] = (byte)(ToByte(rows[0], i, channels) * ink / 255);
-                bmpRow[1] = (byte)(ToByte(rows[1], i, channels) * ink / 255);
-                bmpRow[2] = (byte)(ToByte(rows[2], i, channels) * ink / 255);
+                var ink = ToByte(rows[3], i, depth);
+                rgb[0] = (byte)(ToByte(rows[0], i, depth) * ink / 255);
+                rgb[1] = (byte)(ToByte(rows[1], i, depth) * ink / 255);
+                rgb[2] = (byte)(ToByte(rows[2], i, depth) * ink / 255);
                 break;
             case ColorModes.Indexed:
                 var index = rows[0][i];
                 if (palette is null)
                 {
-                    bmpRow[0] = bmpRow[1] = bmpRow[2] = index;
+                    rgb[0] = rgb[1] = rgb[2] = index;
                 }
                 else
                 {
-                    bmpRow[0] = palette[index];
-                    bmpRow[1] = palette[256 + index];
-                    bmpRow[2] = palette[512 + index];
+                    rgb[0] = palette[index];
+                    rgb[1] = palette[256 + index];
+                    rgb[2] = palette[512 + index];
                 }
                 break;
             case ColorModes.Lab:
-                LabToBgr(ToByte(rows[0], i, channels), ToByte(rows[1], i, channels), ToByte(rows[2], i, channels), bmpRow);
+                LabToRgb(ToByte(rows[0], i, depth), ToByte(rows[1], i, depth), ToByte(rows[2], i, depth), rgb);
                 break;
             default:
                 // Bitmap (1-bit, white = 255) and Grayscale carry their color in rows[0].
-                bmpRow[0] = bmpRow[1] = bmpRow[2] = ToByte(rows[0], i, channels);
+                rgb[0] = rgb[1] = rgb[2] = ToByte(rows[0], i, depth);
                 break;
         }
     }
@@ -100,7 +100,7 @@ public static partial class PsdCompositeDecoder
 
     // L*a*b* as PSD stores it, scaled across 0..255 like Photoshop: L 0..100 as 0..255,
     // a and b -128..127 centered on 128.
-    private static void LabToBgr(byte lb, byte ab, byte bb, Span<byte> bmp)
+    private static void LabToRgb(byte lb, byte ab, byte bb, Span<byte> rgb)
     {
         var l = lb * 100.0 / 255;
         var a = ab - 128.0;
@@ -118,9 +118,9 @@ public static partial class PsdCompositeDecoder
         var r = 3.2406 * x - 1.5372 * y - 0.4986 * z;
         var g = -0.9689 * x + 1.8758 * y + 0.0415 * z;
         var bl = 0.0557 * x - 0.2040 * y + 1.0570 * z;
-        bmp[0] = Encode(r);
-        bmp[1] = Encode(g);
-        bmp[2] = Encode(bl);
+        rgb[0] = Encode(r);
+        rgb[1] = Encode(g);
+        rgb[2] = Encode(bl);
     }
 
     // CIE Lab companding: cube above 6/29, linear segment below.
@@ -188,9 +188,9 @@ public static partial class PsdCompositeDecoder
         }
 
         public static ChannelReader? Create(
-            Stream stream, bool erle, int channels, int readChannels, int rows, int perRow, long streamLength)
+            Stream stream, bool isPsb, int channels, int readChannels, int rows, int perRow, long streamLength)
         {
-            var sizeField = erle ? 4 : 2;
+            var sizeField = isPsb ? 4 : ShortLength;
             var dataStart = stream.Position + (long)channels * rows * sizeField;
             if (dataStart > streamLength)
             {
@@ -211,7 +211,7 @@ public static partial class PsdCompositeDecoder
                 ReadFully(stream, buffer.AsSpan(0, take * sizeField));
                 for (var j = 0; j < take; j++)
                 {
-                    long size = erle
+                    long size = isPsb
                         ? BinaryPrimitives.ReadUInt32BigEndian(buffer.AsSpan(j * sizeField, sizeField))
                         : BinaryPrimitives.ReadUInt16BigEndian(buffer.AsSpan(j * sizeField, sizeField));
                     if (size > maxRow)

@@ -33,7 +33,7 @@ public sealed class EpsPreview
 public static class EpsParser
 {
     const uint DosEpsMagic = 0xC5D0D3C6;
-    const uint MaxStubSize = 32 * 1024 * 1024;
+    const uint MaxPreviewSize = 32 * 1024 * 1024;
 
     public static EpsPreview? ExtractPreview(Stream stream)
     {
@@ -62,7 +62,7 @@ public static class EpsParser
     {
         // An offset of 0 counts as absent, and the sum is taken as a long so offset plus length
         // cannot wrap around.
-        if (offset == 0 || length == 0 || length > MaxStubSize || (long)offset + length > stream.Length) return null;
+        if (offset == 0 || length == 0 || length > MaxPreviewSize || (long)offset + length > stream.Length) return null;
         stream.Seek(offset, SeekOrigin.Begin);
         var buf = new byte[length];
         if (!ReadFully(stream, buf)) return null;

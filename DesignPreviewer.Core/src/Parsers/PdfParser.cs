@@ -32,13 +32,13 @@ public static class PdfParser
             return null;
         }
 
-        var offset = PdfTokenHelper.FindObjectBody(data, objectNumber);
-        if (offset is null)
+        var body = PdfTokenHelper.FindObjectBody(data, objectNumber);
+        if (body is null)
         {
             return null;
         }
 
-        var (dictStart, dictEnd) = offset.Value;
+        var (dictStart, dictEnd) = body.Value;
         var width = PdfTokenHelper.ReadInt(data, dictStart, dictEnd, "Width");
         var height = PdfTokenHelper.ReadInt(data, dictStart, dictEnd, "Height");
         if (width is null or <= 0 || height is null or <= 0)
@@ -118,13 +118,13 @@ public static class PdfParser
             return null;
         }
 
-        var offset = PdfTokenHelper.FindObjectBody(data, colorSpaceObject.Value);
-        if (offset is null)
+        var body = PdfTokenHelper.FindObjectBody(data, colorSpaceObject.Value);
+        if (body is null)
         {
             return null;
         }
 
-        var (csStart, csEnd) = offset.Value;
+        var (csStart, csEnd) = body.Value;
         var indexed = ParseIndexedColorSpace(data, csStart, csEnd);
         if (indexed is null)
         {
@@ -138,13 +138,13 @@ public static class PdfParser
             return null;
         }
 
-        var lookupOffset = PdfTokenHelper.FindObjectBody(data, lookupObject.Value);
-        if (lookupOffset is null)
+        var lookupBody = PdfTokenHelper.FindObjectBody(data, lookupObject.Value);
+        if (lookupBody is null)
         {
             return null;
         }
 
-        var (lookupStart, lookupEnd) = lookupOffset.Value;
+        var (lookupStart, lookupEnd) = lookupBody.Value;
         var lookupFilters = PdfTokenHelper.ReadFilters(data, lookupStart, lookupEnd);
         var lookupData = PdfTokenHelper.ReadStreamData(data, lookupStart, lookupEnd);
         if (lookupData is null)

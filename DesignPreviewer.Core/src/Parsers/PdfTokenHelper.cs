@@ -307,7 +307,7 @@ internal static class PdfTokenHelper
     /// </summary>
     public static byte[] DecodeAscii85(byte[] data)
     {
-        using var o = new MemoryStream();
+        using var output = new MemoryStream();
         var value = 0u;
         var count = 0;
         var startIndex = data.Length >= 2 && data[0] == (byte)'<' && data[1] == (byte)'~' ? 2 : 0;
@@ -328,7 +328,7 @@ internal static class PdfTokenHelper
 
             if (raw == (byte)'z' && count == 0)
             {
-                o.Write(stackalloc byte[] { 0, 0, 0, 0 });
+                output.Write(stackalloc byte[] { 0, 0, 0, 0 });
                 continue;
             }
 
@@ -337,10 +337,10 @@ internal static class PdfTokenHelper
 
             if (count == 5)
             {
-                o.WriteByte((byte)(value >> 24));
-                o.WriteByte((byte)(value >> 16));
-                o.WriteByte((byte)(value >> 8));
-                o.WriteByte((byte)value);
+                output.WriteByte((byte)(value >> 24));
+                output.WriteByte((byte)(value >> 16));
+                output.WriteByte((byte)(value >> 8));
+                output.WriteByte((byte)value);
                 value = 0;
                 count = 0;
             }
@@ -363,33 +363,33 @@ internal static class PdfTokenHelper
                 (byte)(value >> 8),
                 (byte)value
             };
-            o.Write(partial, 0, count - 1);
+            output.Write(partial, 0, count - 1);
         }
 
-        return o.ToArray();
+        return output.ToArray();
     }
 
     public static byte[] DecodeFlate(byte[] data)
     {
         using var input = new MemoryStream(data);
-        using var z = new ZLibStream(input, CompressionMode.Decompress);
-        using var o = new MemoryStream();
+        using var zlib = new ZLibStream(input, CompressionMode.Decompress);
+        using var output = new MemoryStream();
         // Output is capped at 32 MB. The read that would pass the cap is dropped and decoding
         // stops, so the result is truncated, not an error.
         var buf = new byte[81920];
 
         while (true)
         {
-            var n = z.Read(buf, 0, buf.Length);
-            if (n <= 0 || o.Length + n > MaxDecodedSize)
+            var n = zlib.Read(buf, 0, buf.Length);
+            if (n <= 0 || output.Length + n > MaxDecodedSize)
             {
                 break;
             }
 
-            o.Write(buf, 0, n);
+            output.Write(buf, 0, n);
         }
 
-        return o.ToArray();
+        return output.ToArray();
     }
 
     private static void SkipWhitespace(byte[] data, ref int index, int end)

@@ -35,8 +35,8 @@ public static partial class PsdCompositeDecoder
 
         // PSB allows 300,000 pixels a side.
         if (header is null
-            || header.Width < 1 || header.Width > MaxHeaderLength
-            || header.Height < 1 || header.Height > MaxHeaderLength
+            || header.Width < 1 || header.Width > MaxDimension
+            || header.Height < 1 || header.Height > MaxDimension
             || header.Depth is not (1 or 8 or 16 or 32))
         {
             return null;
@@ -51,7 +51,7 @@ public static partial class PsdCompositeDecoder
         };
 
         // At most 56 channels, the color ones first.
-        if (header.Channels < readChannels || header.Channels > ComplexSkipLength)
+        if (header.Channels < readChannels || header.Channels > MaxChannels)
         {
             return null;
         }
@@ -69,8 +69,8 @@ public static partial class PsdCompositeDecoder
         // Image resources, then layer and mask information, whose length takes 8 bytes in PSB.
         stream.Seek(resourcesStart, SeekOrigin.Begin);
         stream.Seek(ReadUInt32(stream), SeekOrigin.Current);
-        var erle = header.Version == PsdVersion.Psb;
-        stream.Seek(erle ? (long)ReadUInt64(stream) : ReadUInt32(stream), SeekOrigin.Current);
+        var isPsb = header.Version == PsdVersion.Psb;
+        stream.Seek(isPsb ? (long)ReadUInt64(stream) : ReadUInt32(stream), SeekOrigin.Current);
         var compression = ReadUInt16(stream);
 
         var width = header.Width;
@@ -84,7 +84,7 @@ public static partial class PsdCompositeDecoder
         var work = (long)outHeight * readChannels * perRow;
         if (compression == 1)
         {
-            work += (long)readChannels * height * (erle ? 4 : ShortLength);
+            work += (long)readChannels * height * (isPsb ? 4 : ShortLength);
         }
         if (work > maxWorkBytes)
         {
@@ -94,7 +94,7 @@ public static partial class PsdCompositeDecoder
         var reader = compression switch
         {
             0 => RawReader.Create(stream.Position, height, readChannels, height, perRow, streamLength),
-            1 => RleReader.Create(stream, erle, header.Channels, readChannels, height, perRow, streamLength),
+            1 => RleReader.Create(stream, isPsb, header.Channels, readChannels, height, perRow, streamLength),
             _ => null,
         };
         if (reader is null)

@@ -45,10 +45,10 @@ public sealed class SqliteReader
     private const long MaxTotalBytes = 96L << 20;
 
     /// <summary>b-tree 遍历中待访问页数的上限（仅防恶意库）。</summary>
-    private const int MaxRows = 10_000;
+    private const int MaxPendingPages = 10_000;
 
     /// <summary>
-    /// Running total charged by OverflowPageOffset and never reset, so the 96 MiB budget
+    /// Running total charged by PageOffset and never reset, so the 96 MiB budget
     /// (100,663,296 bytes) covers the reader's whole life, including later BlobRef reads.
     /// </summary>
     private long _bytesRead;
@@ -133,7 +133,7 @@ public sealed class SqliteReader
             // case-insensitively is used, so a request for "Items" finds "items".
             foreach (var row in WalkTable(1))
             {
-                if (row.Count < 5 || row[0] is not string type || type != AC.ch)
+                if (row.Count < 5 || row[0] is not string type || type != SqlKeywords.TableType)
                 {
                     continue;
                 }
@@ -243,8 +243,8 @@ public sealed class SqliteReader
                 }
 
                 children.Add(rightChild);
-                // Caps pending pages at MaxRows (10,000) before any of these children are pushed.
-                if (stack.Count + children.Count > MaxRows)
+                // Caps pending pages at MaxPendingPages (10,000) before any of these children are pushed.
+                if (stack.Count + children.Count > MaxPendingPages)
                 {
                     throw new SqliteFormatException();
                 }
@@ -537,9 +537,9 @@ public sealed class SqliteReader
             {
                 // 所需位置不在本页时整页跳过：只读取 4 字节的下一页指针，避免整页分配。
                 var nextPtr = new byte[4];
-                // This still goes through OverflowPageOffset, so a skipped page is charged a full
+                // This still goes through PageOffset, so a skipped page is charged a full
                 // page against the byte budget.
-                ReadExactlyAt(OverflowPageOffset(next), nextPtr);
+                ReadExactlyAt(PageOffset(next), nextPtr);
                 next = BinaryPrimitives.ReadUInt32BigEndian(nextPtr);
             }
 
@@ -552,7 +552,7 @@ public sealed class SqliteReader
     /// <summary>
     /// 按页号计算数据库内字节偏移（SQLite 页号从 1 开始），并累计读取量。
     /// </summary>
-    private long OverflowPageOffset(long pageNumber)
+    private long PageOffset(long pageNumber)
     {
         // Page numbers are 1-based and must lie within the region's whole pages.
         if (pageNumber < 1 || pageNumber > _pageCount)
@@ -576,7 +576,7 @@ public sealed class SqliteReader
         // A fresh buffer is used for every page with no cache, so revisited pages are read again
         // and charged again.
         var page = new byte[_pageSize];
-        ReadExactlyAt(OverflowPageOffset(pageNumber), page);
+        ReadExactlyAt(PageOffset(pageNumber), page);
         return page;
     }
 
@@ -711,16 +711,16 @@ public sealed class SqliteReader
         // the column name.
         string first = trimmed.Split((char[]?)null, 2, StringSplitOptions.RemoveEmptyEntries)[0];
         string upper = first.ToUpperInvariant();
-        // The first word is compared case-insensitively against AC.o, AC.p, AC.cV, AC.cW and
-        // AC.cX, and matching definitions add no column.
-        if (upper is AC.o or AC.p or AC.cV or AC.cW or AC.cX)
+        // The first word is compared case-insensitively against the table-constraint keywords of
+        // SqlKeywords, and matching definitions add no column.
+        if (upper is SqlKeywords.Constraint or SqlKeywords.Primary or SqlKeywords.Unique or SqlKeywords.Check or SqlKeywords.Foreign)
         {
-            return; // 约束
+            return; // a table constraint
         }
 
         // "id INTEGER PRIMARY KEY" makes id the rowid's alias.
         string[] words = trimmed.ToUpperInvariant().Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
-        if (words.Length > 2 && words[1] == "INTEGER" && Array.IndexOf(words, AC.p) > 1)
+        if (words.Length > 2 && words[1] == "INTEGER" && Array.IndexOf(words, SqlKeywords.Primary) > 1)
         {
             rowIdColumn = list.Count;
         }

@@ -9,15 +9,15 @@ namespace DesignPreviewer.Core.Parsers;
 /// <summary>
 /// Constants SqliteReader compares schema rows and CREATE TABLE definitions with.
 /// </summary>
-internal static class AC
+internal static class SqlKeywords
 {
     /// <summary>The sqlite_schema type of a table's row.</summary>
-    internal const string ch = "table";
+    internal const string TableType = "table";
 
     /// <summary>Keywords that open a table constraint in CREATE TABLE.</summary>
-    internal const string o = "CONSTRAINT";
-    internal const string p = "PRIMARY";
-    internal const string cV = "UNIQUE";
-    internal const string cW = "CHECK";
-    internal const string cX = "FOREIGN";
+    internal const string Constraint = "CONSTRAINT";
+    internal const string Primary = "PRIMARY";
+    internal const string Unique = "UNIQUE";
+    internal const string Check = "CHECK";
+    internal const string Foreign = "FOREIGN";
 }
