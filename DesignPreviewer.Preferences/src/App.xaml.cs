@@ -154,7 +154,7 @@ internal static class MaintenanceRunner
     internal static void RunCore(Func<ThumbnailCacheReset.Outcome> clearCache)
     {
         var expiredPeriod = TrialExpiredAndNotYetCleared(); // null while trialling, licensed, or already cleared for this period
-        var recordedGeneration = OverlayStateChanged(out bool iconsChanged); // overlay rule changed since the last clear, or a first stamp ever
+        var overlayToRecord = OverlayStateChanged(out bool iconsChanged); // overlay rule changed since the last clear, or a first stamp ever
         var updatePending = UpdateNotYetCleared();           // a post-update stamp not yet acted on
         // Starts true because only the clear path can set it false. For example, if only the trial
         // has expired and the clear reports Cleared false, ShellStateM stays unwritten and the
@@ -164,9 +164,9 @@ internal static class MaintenanceRunner
         if (expiredPeriod != null || iconsChanged || updatePending != null)
         {
             Log($"RunCore: clearing thumbnail cache (trial={expiredPeriod != null}, icons={iconsChanged}, update={updatePending != null})");
-            var cleared = clearCache();
-            cacheCleared = cleared.Cleared;
-            Log($"RunCore: Explorer stopped by {cleared.ExplorerStoppedBy}; cache files left {cleared.FilesLeft}; " +
+            var outcome = clearCache();
+            cacheCleared = outcome.Cleared;
+            Log($"RunCore: Explorer stopped by {outcome.ExplorerStoppedBy}; cache files left {outcome.FilesLeft}; " +
                 $"{(cacheCleared ? "cleared" : "NOT cleared, will try again at the next sign-in")}");
         }
         // The overlay fingerprint is written after this block whether or not the clear worked, so
@@ -178,7 +178,7 @@ internal static class MaintenanceRunner
         }
         // On a first reading an icon revision is recorded without a clear: a machine that
         // never ran an older version has no stale icon to begin with.
-        if (recordedGeneration != null) ProtectedStorage.Write(OverlayStateValueName, recordedGeneration);
+        if (overlayToRecord != null) ProtectedStorage.Write(OverlayStateValueName, overlayToRecord);
         Log("RunCore: done");
     }
 

@@ -23,7 +23,7 @@ internal sealed class MainWindow : Window
     private readonly Button _check = MakeButton("Check for updates");
     private readonly Button _install = MakeButton("Update now");
     private readonly ProgressBar _progress = new() { Height = 6, Maximum = 1, Margin = new Thickness(0, 10, 0, 0), Visibility = Visibility.Collapsed };
-    private readonly TextBlock _update = Line();
+    private readonly TextBlock _updateStatus = Line();
 
     /// <summary>
     /// Set by the last check; null until a newer build has been found.
@@ -69,7 +69,7 @@ internal sealed class MainWindow : Window
         layout.Children.Add(Heading("Updates"));
         layout.Children.Add(Row(_check, _install));
         layout.Children.Add(_progress);
-        layout.Children.Add(_update);
+        layout.Children.Add(_updateStatus);
         return layout;
     }
 
@@ -111,11 +111,11 @@ internal sealed class MainWindow : Window
     private async Task<bool> CheckAsync()
     {
         _check.IsEnabled = false;
-        _update.Text = "Checking for updates…";
+        _updateStatus.Text = "Checking for updates…";
         var result = await UpdateChecker.CheckAsync(CurrentVersion);
         _available = result.Update;
         _install.IsEnabled = _available is not null;
-        _update.Text = result.Outcome switch
+        _updateStatus.Text = result.Outcome switch
         {
             UpdateCheckOutcome.UpToDate => $"Design Previewer {CurrentVersion.ToString(3)} is up to date.",
             UpdateCheckOutcome.Failed => $"Could not check for updates: {result.FailureReason}",
@@ -141,7 +141,7 @@ internal sealed class MainWindow : Window
         _install.IsEnabled = _check.IsEnabled = false;
         _progress.Value = 0;
         _progress.Visibility = Visibility.Visible;
-        _update.Text = $"Downloading Design Previewer {update.Version}…";
+        _updateStatus.Text = $"Downloading Design Previewer {update.Version}…";
         // Progress is created on this thread, so its reports arrive here too.
         var result = await UpdateInstaller.DownloadAndRunAsync(update, new Progress<double>(done => _progress.Value = done));
         if (result.Outcome == UpdateInstallOutcome.Started)
@@ -152,7 +152,7 @@ internal sealed class MainWindow : Window
         }
 
         _progress.Visibility = Visibility.Collapsed;
-        _update.Text = result.Outcome == UpdateInstallOutcome.Cancelled
+        _updateStatus.Text = result.Outcome == UpdateInstallOutcome.Cancelled
             ? "The update was cancelled."
             : $"The update could not be installed: {result.Reason}";
         _install.IsEnabled = _check.IsEnabled = true;

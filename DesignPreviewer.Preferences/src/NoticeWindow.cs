@@ -49,7 +49,7 @@ internal sealed class NoticeWindow : Window
     /// Arguments follow the record's order of text, fill, ink and edge; the hex strings are parsed
     /// only when Build turns them into brushes.
     /// </summary>
-    private static readonly Pill GreenPill = new("Update available", "#E9FBF1", "#0C6544", "#CDF3E0");
+    private static readonly Pill UpdatePill = new("Update available", "#E9FBF1", "#0C6544", "#CDF3E0");
     private static readonly Pill TrialPill = new("Free trial", "#FDF3E1", "#8A5A17", "#F3DDB3");
 
     /// <summary>
@@ -84,21 +84,20 @@ internal sealed class NoticeWindow : Window
         Run(ForLicence(notice, status));
 
     /// <summary>
-    /// Creates a new Application with the card as its main window, so app.Run returns only once the
+    /// Creates a new Application with the card as its main window, so Application.Run returns only once the
     /// card closes. WPF allows only one Application per AppDomain, so this can run once per
     /// process, on an STA thread.
     /// </summary>
     private static void Run(NoticeWindow window)
     {
-        var app = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
-        app.Run(window);
+        new Application { ShutdownMode = ShutdownMode.OnMainWindowClose }.Run(window);
     }
 
     private static NoticeWindow ForUpdate(AvailableUpdate update, Version current) =>
-        new("Design Previewer update", GreenPill,
+        new("Design Previewer update", UpdatePill,
             $"Design Previewer {update.Version} is available",
             $"You have {current.ToString(3)}. Updating takes about a minute.",
-            [new CardButton("Update now", Primary: true, Click: () => OpenThisProgram("--update-now")),
+            [new CardButton("Update now", Primary: true, Click: () => OpenThisProgram(App.UpdateNowArg)),
              new CardButton("Later", Primary: false, Click: static () => { })]);
 
     /// <summary>
@@ -109,7 +108,7 @@ internal sealed class NoticeWindow : Window
     private static NoticeWindow ForLicence(LicenseNotice notice, LicenseStatus status)
     {
         CardButton Buy(string campaign) => new("Buy now", Primary: true, Click: () => OpenInBrowser(BuyUrl(campaign)));
-        CardButton EnterSerial() => new("Enter serial", Primary: false, Click: () => OpenThisProgram("--enter-serial"));
+        CardButton EnterSerial() => new("Enter serial", Primary: false, Click: () => OpenThisProgram(App.EnterSerialArg));
         CardButton Later() => new("Later", Primary: false, Click: static () => { });
 
         return notice switch
@@ -192,7 +191,7 @@ internal sealed class NoticeWindow : Window
             FontFamily = new FontFamily("Segoe UI Variable Display, Segoe UI"),
             FontSize = 15.5,
             FontWeight = FontWeights.Bold,
-            Foreground = Ink("#0D1712"),
+            Foreground = SolidBrush("#0D1712"),
             Margin = new Thickness(0, 9, 0, 0),
             TextWrapping = TextWrapping.Wrap,
         };
@@ -200,7 +199,7 @@ internal sealed class NoticeWindow : Window
         {
             Text = body,
             FontSize = 13,
-            Foreground = Ink("#5F6662"),
+            Foreground = SolidBrush("#5F6662"),
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 4, 0, 0),
         };
@@ -221,8 +220,8 @@ internal sealed class NoticeWindow : Window
 
         var pillBorder = new Border
         {
-            Background = Ink(pill.Fill),
-            BorderBrush = Ink(pill.Edge),
+            Background = SolidBrush(pill.Fill),
+            BorderBrush = SolidBrush(pill.Edge),
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(11),
             Padding = new Thickness(10, 3, 10, 3),
@@ -232,7 +231,7 @@ internal sealed class NoticeWindow : Window
                 Text = pill.Text,
                 FontSize = 11,
                 FontWeight = FontWeights.Bold,
-                Foreground = Ink(pill.Ink),
+                Foreground = SolidBrush(pill.Ink),
             },
         };
 
@@ -250,12 +249,12 @@ internal sealed class NoticeWindow : Window
             layout.Children.Add(icon);
         }
         else
-            column.Margin = new Thickness(0);     /// No icon: the text keeps its place.
+            column.Margin = new Thickness(0);     // No icon: the text keeps its place.
         layout.Children.Add(column);
 
         return new Border
         {
-            BorderBrush = Ink("#D4D4D4"),
+            BorderBrush = SolidBrush("#D4D4D4"),
             BorderThickness = new Thickness(1),
             Child = layout,
         };
@@ -268,8 +267,7 @@ internal sealed class NoticeWindow : Window
         {
             // Loading from the pack URI throws if the resource is absent, which the catch turns
             // into null.
-            var source = new BitmapImage(new Uri("pack://application:,,,/DesignPreviewer-128.png"));
-            return new Image { Source = source, Width = 44, Height = 44, VerticalAlignment = VerticalAlignment.Top };
+            return new Image { Source = new BitmapImage(new Uri("pack://application:,,,/DesignPreviewer-128.png")), Width = 44, Height = 44, VerticalAlignment = VerticalAlignment.Top };
         }
         catch
         {
@@ -277,7 +275,7 @@ internal sealed class NoticeWindow : Window
         }
     }
 
-    private static Brush Green(string top, string bottom)
+    private static Brush Gradient(string top, string bottom)
     {
         // An angle of 90 runs the gradient from top to bottom. Freezing makes the brush read-only
         // and lets it be shared without change tracking.
@@ -290,8 +288,8 @@ internal sealed class NoticeWindow : Window
     {
         // Primary buttons use the gradient and others plain white. Both brushes are made once per
         // button and swapped by the mouse handlers below.
-        var rest = primary ? Green("#189863", "#0C6544") : Brushes.White;
-        var hover = primary ? Green("#1BAA6F", "#0E724D") : Ink("#F6F6F6");
+        var rest = primary ? Gradient("#189863", "#0C6544") : Brushes.White;
+        var hover = primary ? Gradient("#1BAA6F", "#0E724D") : SolidBrush("#F6F6F6");
         var button = new Button
         {
             Content = label,
@@ -301,14 +299,14 @@ internal sealed class NoticeWindow : Window
             Margin = new Thickness(0, 0, 8, 0),
             FontSize = 13,
             FontWeight = FontWeights.SemiBold,
-            Foreground = primary ? Brushes.White : Ink("#0D1712"),
+            Foreground = primary ? Brushes.White : SolidBrush("#0D1712"),
             Background = rest,
-            BorderBrush = Ink(primary ? "#0C6544" : "#E5E5E5"),
+            BorderBrush = SolidBrush(primary ? "#0C6544" : "#E5E5E5"),
             Cursor = Cursors.Hand,
             IsDefault = primary,
             FocusVisualStyle = null,
         };
-        /// The template has no trigger of its own, the button's background swaps here instead.
+        // The template has no trigger of its own, the button's background swaps here instead.
         button.MouseEnter += (_, _) => button.Background = hover;
         // Puts back the resting brush when the pointer leaves.
         button.MouseLeave += (_, _) => button.Background = rest;
@@ -336,7 +334,7 @@ internal sealed class NoticeWindow : Window
         catch { }
     }
 
-    private static SolidColorBrush Ink(string hex)
+    private static SolidColorBrush SolidBrush(string hex)
     {
         // An unparsable hex string throws here, while the card is being built.
         var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));

@@ -47,11 +47,11 @@ internal static class PreviewPaneChoice
                 // our own CLSID as the handler to restore.
                 if (IsOurs(holder))
                     continue;
-                /// A class name without a handler of its own is left alone; an extension always gets ours.
+                // A class name without a handler of its own is left alone; an extension always gets ours.
                 if (!progId.StartsWith('.') && holder is null)
                     continue;
 
-                /// Kept, so Release can put it back.
+                // Kept, so Release can put it back.
                 if (holder is not null)
                     using (var replaced = Registry.LocalMachine.CreateSubKey(ReplacedKey))
                         replaced.SetValue(progId, holder);

@@ -17,7 +17,7 @@ internal static class Program
     public static int Main(string[] args)
     {
         // Headless modes run the update-task jobs and never show UI.
-        if (args.Contains("--update-check")) return UpdateCheckRunner.Run();
+        if (args.Contains(UpdateCheckRunner.Arg)) return UpdateCheckRunner.Run();
         if (args.Contains("--register-update-task"))
             return UpdateTask.Register() ? 0 : 1;
         if (args.Contains("--unregister-update-task"))
