@@ -7,7 +7,7 @@ namespace DesignPreviewer.Tests;
 
 public class PdfEpsBmpTests
 {
-    // C3: a 2x1 Flate-compressed 8-bit /Thumb comes back as a BMP (pixel row in BGR, then padding).
+    // A 2x1 Flate-compressed 8-bit /Thumb comes back as a BMP (pixel row in BGR, then padding).
     [Theory]
     [InlineData("/DeviceRGB", "FF0000 0000FF", "0000FF FF0000")]
     [InlineData("/DeviceGray", "80 40", "808080 404040")]
@@ -37,7 +37,7 @@ public class PdfEpsBmpTests
         Assert.Null(PdfParser.ExtractThumbnail(new MemoryStream("%PDF-1.4\n1 0 obj\n<< /Type /Page >>\nendobj\n"u8.ToArray())));
     }
 
-    // C4: DOS EPS header, then PostScript, WMF and TIFF sections; TIFF is preferred.
+    // DOS EPS header, then PostScript, WMF and TIFF sections; TIFF is preferred.
     [Theory]
     [InlineData(0xC5D0D3C6u, 3, 4, EpsPreviewFormat.Tiff)]
     [InlineData(0xC5D0D3C6u, 3, 0, EpsPreviewFormat.Wmf)]
@@ -63,7 +63,7 @@ public class PdfEpsBmpTests
         }
     }
 
-    // C11: top-down RGB rows become bottom-up padded BGR rows; a DIB gets a file header whose pixel
+    // Top-down RGB rows become bottom-up padded BGR rows; a DIB gets a file header whose pixel
     // offset skips the info header and the palette.
     [Fact]
     public void Bmp_FromRgb24TopDown_And_FromDib()
