@@ -1,7 +1,7 @@
 namespace DesignPreviewer.Licensing;
 
 /// <summary>
-/// Result of a single Activate(ak_) attempt. Outcome drives the UI; Token is populated on Success,
+/// Result of a single ActivationClient.ActivateAsync attempt. Outcome drives the UI; Token is populated on Success,
 /// Message optionally carries a server-provided fragment.
 /// </summary>
 public sealed class ActivationResult {

@@ -67,8 +67,7 @@ public static class TrialSync
                 return TrialSyncOutcome.NotNeeded;
             }
 
-            var client2 = client ?? new TrialClient();
-            var answer = await client2.AskAsync(TrialStatements.Machine(), TrialManager.RecordedStart(), cancellationToken);
+            var answer = await (client ?? new TrialClient()).AskAsync(TrialStatements.Machine(), TrialManager.RecordedStart(), cancellationToken);
 
             if (answer.Outcome != TrialSyncOutcome.Recorded)
             {

@@ -1,4 +1,4 @@
 namespace DesignPreviewer.Licensing;
 
-/// <summary>Result of Verify(). Outcome + optional Token and Nonce.</summary>
+/// <summary>Result of ActivationClient.VerifyAsync. Outcome + optional Token and Nonce.</summary>
 public sealed record VerifyResult(VerifyOutcome Outcome, string? Token, string? Nonce);
