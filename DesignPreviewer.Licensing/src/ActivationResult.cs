@@ -1,8 +1,8 @@
 namespace DesignPreviewer.Licensing;
 
 /// <summary>
-/// Result of a single ActivationClient.ActivateAsync attempt. Outcome drives the UI; Token is populated on Success,
-/// Message optionally carries a server-provided fragment.
+/// Result of a single ActivationClient.ActivateAsync attempt. Outcome drives the UI; Token is
+/// populated on Success, Message optionally carries a server-provided fragment.
 /// </summary>
 public sealed class ActivationResult {
     /// <summary>

@@ -67,7 +67,8 @@ public static class TrialSync
                 return TrialSyncOutcome.NotNeeded;
             }
 
-            var answer = await (client ?? new TrialClient()).AskAsync(TrialStatements.Machine(), TrialManager.RecordedStart(), cancellationToken);
+            var client2 = client ?? new TrialClient();
+            var answer = await client2.AskAsync(TrialStatements.Machine(), TrialManager.RecordedStart(), cancellationToken);
 
             if (answer.Outcome != TrialSyncOutcome.Recorded)
             {

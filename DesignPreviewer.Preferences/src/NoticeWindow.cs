@@ -267,7 +267,8 @@ internal sealed class NoticeWindow : Window
         {
             // Loading from the pack URI throws if the resource is absent, which the catch turns
             // into null.
-            return new Image { Source = new BitmapImage(new Uri("pack://application:,,,/DesignPreviewer-128.png")), Width = 44, Height = 44, VerticalAlignment = VerticalAlignment.Top };
+            var source = new BitmapImage(new Uri("pack://application:,,,/DesignPreviewer-128.png"));
+            return new Image { Source = source, Width = 44, Height = 44, VerticalAlignment = VerticalAlignment.Top };
         }
         catch
         {
